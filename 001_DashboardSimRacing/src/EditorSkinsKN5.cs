@@ -10,6 +10,7 @@
  * floor of their mean, and triangles whose UV spread exceeds a threshold are skipped.
  */
 using Pfim;
+using Pfimage = Pfim.Pfim;
 using System;
 using System.Collections.Generic;
 using System.IO;

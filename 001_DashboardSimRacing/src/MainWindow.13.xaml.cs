@@ -29,7 +29,6 @@ using Microsoft.Win32;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Speech.Synthesis;
-using DashboardSimRacing.Hardware;
 using System.Net.NetworkInformation;
 
 namespace DashboardSimRacing

@@ -8,8 +8,6 @@
  * The file-dialog handler also writes the chosen template into a per-car cache and selects it in
  * the guide combo.
  */
-using DashboardSimRacing.Simuladores;
-using DashboardSimRacing.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -21,6 +21,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using Pfim;
+using Pfimage = Pfim.Pfim;
 
 namespace DashboardSimRacing
 {

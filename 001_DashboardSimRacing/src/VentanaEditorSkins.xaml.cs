@@ -8,7 +8,6 @@
  * preview refresh.
  */
 using Microsoft.Win32;
-using DashboardSimRacing.Js;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

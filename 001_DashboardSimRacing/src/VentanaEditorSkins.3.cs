@@ -241,6 +241,23 @@ public partial class VentanaEditorSkins : Window
         return EditorSkinsJuegos.CargarConfig(rutaConfig);
     }
 
+    // Captured state of the flood fill that LeerColorPixel and EncolarVecinoRelleno share.
+    private struct fq
+    {
+        public byte[] pintura;
+        public bool[] visitado, fondo;
+        public bool usarMascara;
+        public int w, h, tr, tg, tb, tolMax;
+        public Queue<int> cola;
+    }
+
+    // Captured state of the stripe painters: the area and the drawing context.
+    private struct fv
+    {
+        public System.Windows.Rect r;
+        public DrawingContext dc;
+    }
+
     /// <summary>
     /// Pixels are 4 bytes in B,G,R,A order, so pixel 10 starts at byte 40 with alpha at byte 43. A
     /// painted pixel (alpha above 128) gives its own colour; otherwise the base texture is used

@@ -49,10 +49,13 @@ class Program
     {
         plugin.DataUpdate(manager, ref data);
         Console.WriteLine("tick " + tick);
-        for (int o = 0; o < 512; o += (o == 48 || o >= 444) ? 4 : 8)
+        for (int o = 0; o < 512; )
         {
-            string valor = (o == 48 || o >= 444) ? accessor.ReadInt32(o).ToString(CultureInfo.InvariantCulture) : accessor.ReadDouble(o).ToString(CultureInfo.InvariantCulture);
+            // The gear at 48 and every slot from 444 on are 4-byte ints; the rest are doubles.
+            bool entero = o == 48 || o >= 444;
+            string valor = entero ? accessor.ReadInt32(o).ToString(CultureInfo.InvariantCulture) : accessor.ReadDouble(o).ToString(CultureInfo.InvariantCulture);
             Console.WriteLine("  @" + o + " = " + valor);
+            o += entero ? 4 : 8;
         }
     }
 }

@@ -4,8 +4,8 @@
  */
 namespace DashboardSimRacing;
 
-// Enum de acabados PBR (Brillo, Satinado, Mate, Metalico, Cromo, Carbono)
-public enum AcabadoCapaPBR { Brillo, Satinado, Mate, Metalico, Cromo, Carbono }
+// Enum de acabados PBR (Brillo, Satinado, Mate, Metalico, Cromo, Carbono, Fibra, Neopreno)
+public enum AcabadoCapaPBR { Brillo, Satinado, Mate, Metalico, Cromo, Carbono, Fibra, Neopreno }
 // Enum de herramientas del editor (SeleccionarCapa, SeleccionRectangular, Pincel, Aerografo, Goma,
 // BotePintura, Cuentagotas, Linea, Rectangulo, Circulo)
 public enum HerramientaEditor

@@ -215,7 +215,7 @@ namespace DashboardSimRacing
                     // drop point.
                     case "PanelIngenieroIA": Gen_P_IngenieroIA(); break;
                     case "Visual4Frenos": Fab_4FrenosGrid(pos.X - 130, pos.Y - 80); break; 
-                    case "MapaPistaDinamico": Fab_MapaPista(pos.X - 125, pos.Y - 90); break;
+                    case "MapaPistaDinamico": Fab_Mapa(pos.X - 125, pos.Y - 90); break;
                     
                     default:
                         // The first matching test wins, so the order sets the sample:

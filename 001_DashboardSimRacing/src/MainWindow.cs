@@ -134,8 +134,8 @@ namespace DashboardSimRacing
             // Each out argument assigns the timer TextBlock field the update writes the lap and
             // stop seconds into.
             StackPanel timersPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            timersPanel.Children.Add(CrearCajaCronoRapidoIA("TIEMPO PIT LANE", out pitTxtCronoLane, cyanNeon));
-            timersPanel.Children.Add(CrearCajaCronoRapidoIA("PARADO EN BOX", out pitTxtCronoStop, amberNeon));
+            timersPanel.Children.Add(CrearFilaDeDatosCarreraIA("TIEMPO PIT LANE", out pitTxtCronoLane, cyanNeon, textGray, textWhite));
+            timersPanel.Children.Add(CrearFilaDeDatosCarreraIA("PARADO EN BOX", out pitTxtCronoStop, amberNeon, textGray, textWhite));
             headerGrid.Children.Add(timersPanel);
             pitHeaderBorder.Child = headerGrid;
             mainGrid.Children.Add(pitHeaderBorder);
@@ -180,9 +180,9 @@ namespace DashboardSimRacing
 
             // The same label/value row builder is reused for the mechanical column. Each out
             // argument receives the value TextBlock for that row.
-            colFuelPanel.Children.Add(CrearFilaAjusteFuelIA("EN TANQUE AHORA", "14.2 L", out pitTxtTanque));
-            colFuelPanel.Children.Add(CrearFilaAjusteFuelIA("CONSUMO POR VUELTA", "2.60 L", out pitTxtConsumo));
-            colFuelPanel.Children.Add(CrearFilaAjusteFuelIA("VUELTAS EN TANQUE", "5.5 Vueltas", out pitTxtAutonomia));
+            colFuelPanel.Children.Add(CrearFilaPerfilPiCamo("EN TANQUE AHORA", "14.2 L", out pitTxtTanque, textGray, textWhite));
+            colFuelPanel.Children.Add(CrearFilaPerfilPiCamo("CONSUMO POR VUELTA", "2.60 L", out pitTxtConsumo, textGray, textWhite));
+            colFuelPanel.Children.Add(CrearFilaPerfilPiCamo("VUELTAS EN TANQUE", "5.5 Vueltas", out pitTxtAutonomia, textGray, textWhite));
 
             Border veredictoFuelBorder = new Border
             {
@@ -220,10 +220,10 @@ namespace DashboardSimRacing
             // A UniformGrid fills its cells row by row, so the front wheels take the top row and
             // the rear wheels the bottom row, in FL, FR, RL, RR order.
             UniformGrid wheelsGrid = new UniformGrid { Rows = 2, Columns = 2, Height = 290, Margin = new Thickness(0, 0, 0, 10) };
-            wheelsGrid.Children.Add(CrearTarjetaRuedaIA("FL • DEL. IZQUIERDA", out pitTxtRuedaFL, out pitTxtAjFL, out pitTxtWearFL, out pitBarWearFL));
-            wheelsGrid.Children.Add(CrearTarjetaRuedaIA("FR • DEL. DERECHA", out pitTxtRuedaFR, out pitTxtAjFR, out pitTxtWearFR, out pitBarWearFR));
-            wheelsGrid.Children.Add(CrearTarjetaRuedaIA("RL • TRAS. IZQUIERDA", out pitTxtRuedaRL, out pitTxtAjRL, out pitTxtWearRL, out pitBarWearRL));
-            wheelsGrid.Children.Add(CrearTarjetaRuedaIA("RR • TRAS. DERECHA", out pitTxtRuedaRR, out pitTxtAjRR, out pitTxtWearRR, out pitBarWearRR));
+            wheelsGrid.Children.Add(CrearTarjetaNeumaticoIA("FL • DEL. IZQUIERDA", out pitTxtRuedaFL, out pitTxtAjFL, out pitTxtWearFL, out pitBarWearFL, textGray, textWhite, amberNeon, greenNeon));
+            wheelsGrid.Children.Add(CrearTarjetaNeumaticoIA("FR • DEL. DERECHA", out pitTxtRuedaFR, out pitTxtAjFR, out pitTxtWearFR, out pitBarWearFR, textGray, textWhite, amberNeon, greenNeon));
+            wheelsGrid.Children.Add(CrearTarjetaNeumaticoIA("RL • TRAS. IZQUIERDA", out pitTxtRuedaRL, out pitTxtAjRL, out pitTxtWearRL, out pitBarWearRL, textGray, textWhite, amberNeon, greenNeon));
+            wheelsGrid.Children.Add(CrearTarjetaNeumaticoIA("RR • TRAS. DERECHA", out pitTxtRuedaRR, out pitTxtAjRR, out pitTxtWearRR, out pitBarWearRR, textGray, textWhite, amberNeon, greenNeon));
             colTiresPanel.Children.Add(wheelsGrid);
 
             Border compuestoBorder = new Border
@@ -260,13 +260,13 @@ namespace DashboardSimRacing
             
             // The mechanical rows are built with the fuel-row helper too, only for their layout.
             // Their values come from temperatures and setup fields in the update.
-            colMechPanel.Children.Add(CrearFilaAjusteFuelIA("TEMP. AGUA MOTOR", "91°C (OK)", out pitTxtTempAgua));
-            colMechPanel.Children.Add(CrearFilaAjusteFuelIA("TEMP. ACEITE MOTOR", "102°C (OK)", out pitTxtTempAceite));
-            colMechPanel.Children.Add(CrearFilaAjusteFuelIA("PICOS TEMP. FRENOS", "590°C (ÓPTIMO)", out pitTxtTempFrenos));
+            colMechPanel.Children.Add(CrearFilaPerfilPiCamo("TEMP. AGUA MOTOR", "91°C (OK)", out pitTxtTempAgua, textGray, textWhite));
+            colMechPanel.Children.Add(CrearFilaPerfilPiCamo("TEMP. ACEITE MOTOR", "102°C (OK)", out pitTxtTempAceite, textGray, textWhite));
+            colMechPanel.Children.Add(CrearFilaPerfilPiCamo("PICOS TEMP. FRENOS", "590°C (ÓPTIMO)", out pitTxtTempFrenos, textGray, textWhite));
 
             colMechPanel.Children.Add(new TextBlock { Text = "⚙️ AJUSTES RECOMENDADOS PRÓXIMO STINT", Foreground = textGray, FontSize = 8.5, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 6, 0, 6) });
-            colMechPanel.Children.Add(CrearFilaAjusteFuelIA("CONDUCTOS FRENO", "MANTENER", out pitTxtConductos));
-            colMechPanel.Children.Add(CrearFilaAjusteFuelIA("REPARTO FRENADA", "56.0% (LISTO)", out pitTxtBiasSalida));
+            colMechPanel.Children.Add(CrearFilaPerfilPiCamo("CONDUCTOS FRENO", "MANTENER", out pitTxtConductos, textGray, textWhite));
+            colMechPanel.Children.Add(CrearFilaPerfilPiCamo("REPARTO FRENADA", "56.0% (LISTO)", out pitTxtBiasSalida, textGray, textWhite));
 
             Border caraRadioBorder = new Border
             {
@@ -297,6 +297,7 @@ namespace DashboardSimRacing
             timerGuardianPitIA = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             timerGuardianPitIA.Tick += (s, e) =>
             {
+                OcultarPitStopManualSiInactivoIA(s, e);
             };
             timerGuardianPitIA.Start();
         }

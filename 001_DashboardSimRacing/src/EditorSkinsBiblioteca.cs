@@ -2091,6 +2091,9 @@ namespace DashboardSimRacing
             dc.Pop();
         }
 
+        /// <summary>The vector drawing behind the last bitmap Renderizar made on this thread.</summary>
+        [ThreadStatic] internal static DrawingGroup ultimoDibujo;
+
         /// <summary>Rasteriza lo dibujado a un bitmap congelado de 96 ppp con transparencia.</summary>
         private static System.Windows.Media.Imaging.BitmapSource Renderizar(int ancho, int alto, Action<DrawingContext> accionDibujo)
         {
@@ -2103,6 +2106,7 @@ namespace DashboardSimRacing
             {
                 accionDibujo(dc);
             }
+            ultimoDibujo = visual.Drawing;
             // At 96 DPI one drawing unit equals one pixel, so the sizes passed in are the exact
             // pixel sizes. Pbgra32 uses premultiplied alpha, and anything not painted stays fully
             // transparent.
@@ -2112,6 +2116,39 @@ namespace DashboardSimRacing
             // thumbnail in the UI.
             bmp.Freeze();
             return bmp;
+        }
+    }
+
+    /// <summary>
+    /// Vector outlines of the catalogue decals: the item is drawn once and every filled shape,
+    /// stroked line and text run of its drawing is collected into one geometry group.
+    /// </summary>
+    public static class RutasFormasBiblioteca
+    {
+        public static GeometryGroup ObtenerRuta(string id)
+        {
+            var grupo = new GeometryGroup();
+            ViniloBibliotecaItem item = EditorSkinsBiblioteca.ObtenerCatalogo().FirstOrDefault(i => i.Id == id);
+            if (item?.CrearImagen(Colors.White, Colors.White) != null)
+                Recoger(EditorSkinsBiblioteca.ultimoDibujo, Matrix.Identity, grupo);
+            return grupo;
+        }
+
+        private static void Recoger(Drawing dibujo, Matrix m, GeometryGroup grupo)
+        {
+            Geometry geo = null;
+            if (dibujo is DrawingGroup g)
+            {
+                Matrix mg = (g.Transform?.Value ?? Matrix.Identity) * m;
+                foreach (Drawing hijo in g.Children) Recoger(hijo, mg, grupo);
+            }
+            else if (dibujo is GeometryDrawing gd && gd.Geometry != null)
+                geo = gd.Brush == null && gd.Pen != null ? gd.Geometry.GetWidenedPathGeometry(gd.Pen) : gd.Geometry.Clone();
+            else if (dibujo is GlyphRunDrawing gr)
+                geo = gr.GlyphRun.BuildGeometry();
+            if (geo == null) return;
+            geo.Transform = new MatrixTransform(geo.Transform.Value * m);
+            grupo.Children.Add(geo);
         }
     }
 }

@@ -652,11 +652,10 @@ namespace DashboardSimRacing
             TabItem CrearPestanaBiblioteca(string titulo, string categoria)
             {
                 WrapPanel wrap = new WrapPanel { Margin = new Thickness(8) };
-                foreach (ItemBib it in EditorSkinsBiblioteca.ObtenerItems(isPro: true).Where(x => x.Categoria.Contains(categoria)))
+                foreach (ViniloBibliotecaItem it in EditorSkinsBiblioteca.ObtenerCatalogo().Where(x => x.Categoria.Contains(categoria)))
                 {
-                    // An item with its own colour keeps it; any other item is drawn in the
-                    // contrast colour chosen above.
-                    Color colorUse = it.Color ?? colorSec;
+                    // Every item is drawn in the contrast colour chosen above.
+                    Color colorUse = colorSec;
                     // Each swatch shows the item's path inside a Viewbox, scaled uniformly to fit,
                     // with the item name as tooltip.
                     Border shapeSw = new Border

@@ -115,7 +115,7 @@ namespace DashboardSimRacing
 
             Window dlg = new Window
             {
-                Title = Tra("Editor Selector Vinilos"),
+                Title = T("Editor Selector Vinilos"),
                 Width = 780,
                 Height = 560,
                 Background = BrushHex("#0F172A"),
@@ -132,15 +132,15 @@ namespace DashboardSimRacing
             TabControl tabs = new TabControl { Background = Brushes.Transparent, BorderBrush = BrushHex("#334155") };
             
             // Pestañas de la biblioteca
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Carreras"), "Carreras"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Colores"), "Colores"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Equipos"), "Equipos"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Licencias"), "Licencias"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Lineas"), "Líneas"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Logos"), "Logos"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Números"), "Números"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Sereis"), "Series"));
-            tabs.Items.Add(CrearPestañaVinilos(Tra("Simuladores"), "Simuladores"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Carreras"), "Carreras"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Colores"), "Colores"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Equipos"), "Equipos"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Licencias"), "Licencias"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Lineas"), "Líneas"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Logos"), "Logos"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Números"), "Números"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Sereis"), "Series"));
+            tabs.Items.Add(CrearPestañaVinilos(T("Simuladores"), "Simuladores"));
 
             // Imágenes del usuario (Mis Vinilos Propios)
             ScrollViewer svMisPropios = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -149,7 +149,7 @@ namespace DashboardSimRacing
             // both assigned above, and C# requires captured variables to be assigned at the call.
             ActualizarListaMisVinilosPropios();
             svMisPropios.Content = wrapPropios;
-            tabs.Items.Add(new TabItem { Header = Tra("Mis Vinilos Propios"), Content = svMisPropios });
+            tabs.Items.Add(new TabItem { Header = T("Mis Vinilos Propios"), Content = svMisPropios });
 
             Grid.SetRow(tabs, 0);
             root.Children.Add(tabs);
@@ -324,7 +324,7 @@ namespace DashboardSimRacing
         {
             Window dlg = new Window
             {
-                Title = Tra("IDP2Titulo"),
+                Title = T("IDP2Titulo"),
                 Width = 800,
                 Height = 480,
                 Background = BrushHex("#0F172A"),
@@ -357,7 +357,7 @@ namespace DashboardSimRacing
             cmbEstilo.Margin = new Thickness(0, 0, 0, 12);
             sp.Children.Add(cmbEstilo);
 
-            sp.Children.Add(new TextBlock { Text = Tra("PaletaFondo"), Foreground = BrushHex("#94A3B8"), Margin = new Thickness(0, 0, 0, 3) });
+            sp.Children.Add(new TextBlock { Text = T("PaletaFondo"), Foreground = BrushHex("#94A3B8"), Margin = new Thickness(0, 0, 0, 3) });
             StackPanel spColores = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
 
             // Captured locals rather than fields: the colour buttons' getters and setters and
@@ -443,9 +443,9 @@ namespace DashboardSimRacing
                 return btn;
             };
 
-            sp.Children.Add(CrearSelectCol(Tra("PaletaFondo"), () => colFondo, c => colFondo = c));
-            sp.Children.Add(CrearSelectCol(Tra("PaletaBanda"), () => colBanda, c => colBanda = c));
-            sp.Children.Add(CrearSelectCol(Tra("PaletaNum"), () => colNum, c => colNum = c));
+            sp.Children.Add(CrearSelectCol(T("PaletaFondo"), () => colFondo, c => colFondo = c));
+            sp.Children.Add(CrearSelectCol(T("PaletaBanda"), () => colBanda, c => colBanda = c));
+            sp.Children.Add(CrearSelectCol(T("PaletaNum"), () => colNum, c => colNum = c));
 
             txtNum.TextChanged += (s, ev) => actualizarPreview();
             txtPiloto.TextChanged += (s, ev) => actualizarPreview();
@@ -454,7 +454,7 @@ namespace DashboardSimRacing
             // is already set if the user confirms without changing anything.
             actualizarPreview();
 
-            Button btnInsertar = new Button { Content = Tra("BtnIDP2Insertar"), Height = 36, Background = BrushHex("#2563EB"), Foreground = Brushes.White, FontWeight = FontWeights.Bold, BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 0), Cursor = Cursors.Hand };
+            Button btnInsertar = new Button { Content = T("BtnIDP2Insertar"), Height = 36, Background = BrushHex("#2563EB"), Foreground = Brushes.White, FontWeight = FontWeights.Bold, BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 0), Cursor = Cursors.Hand };
             btnInsertar.Click += (s, ev) =>
             {
                 // Setting DialogResult to true is what lets the check after ShowDialog pass.
@@ -468,8 +468,8 @@ namespace DashboardSimRacing
             // Both conditions are needed: confirmation, and a render that is not null.
             if (dlg.ShowDialog() == true && ultimoRender != null)
             {
-                InsertarNuevaCapaVinilo(ultimoRender, Tra("CapaPlantillaIDP2"));
-                EnmarcarIndicadorMensajeAuxiliar(Tra("PlantillaInsertada"));
+                InsertarNuevaCapaVinilo(ultimoRender, T("CapaPlantillaIDP2"));
+                EnmarcarIndicadorMensajeAuxiliar(T("PlantillaInsertada"));
             }
         }
     }

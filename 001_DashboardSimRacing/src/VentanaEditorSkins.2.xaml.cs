@@ -323,7 +323,7 @@ namespace DashboardSimRacing
 
             // For ACTools a livery is a folder: an existing RutaCarpetaSkin alone decides, and the
             // emoji and LiveryTemplates checks below do not apply to this branch.
-            if (simuladorActual == SimuladorObjetivo.ACTools)
+            if (simuladorActual == SimuladorEditor.AssettoCorsa)
             {
                 if (!string.IsNullOrWhiteSpace(item.RutaCarpetaSkin) && Directory.Exists(item.RutaCarpetaSkin))
                 {

@@ -100,6 +100,10 @@ public partial class VentanaEditorSkins : Window
             return new CapaVinilo { Nombre = Nombre, Visible = Visible, Imagen = Imagen, X = X, Y = Y, Width = Width, Height = Height, Escala = Escala, Rotacion = Rotacion, Inclinacion = Inclinacion, Opacidad = Opacidad, VoltearH = VoltearH, VoltearV = VoltearV, Acabado = Acabado };
         }
         public AcabadoCapaPBR Acabado { get; set; } = AcabadoCapaPBR.Mate;
+        // Names the procedural texture a layer was filled with, as "PROCEDURAL_type_scale_angle".
+        public string UriPath { get; set; }
+        public CapaVinilo() { }
+        public CapaVinilo(System.Windows.Media.Imaging.BitmapSource imagen, string nombre) { Imagen = imagen; Nombre = nombre; }
     }
 
     // ==========================================
@@ -525,7 +529,7 @@ public partial class VentanaEditorSkins : Window
         /// <summary>
         /// The getter and setter delegates let one builder serve any of the three colour fields.
         /// The swatch repaints both through the registered callback and after a picker edit. The
-        /// picker works on a copy, and the value is written back only when the picker returns true.
+        /// picker works on a copy, and the value is written back only when the picker returns a colour.
         /// </summary>
         internal System.Windows.Controls.Button CrearBotonColor(string texto, System.Func<System.Windows.Media.Color> getCol, System.Action<System.Windows.Media.Color> setCol)
         {
@@ -549,9 +553,10 @@ public partial class VentanaEditorSkins : Window
             btn.Content = dp;
             btn.Click += (sP, evP) =>
             {
-                System.Windows.Media.Color c = getCol();
-                if (ventana.AbrirSelectorRgb(ref c))
+                System.Windows.Media.Color? elegido = ventana.AbrirPaletaColoresGrande(texto, getCol());
+                if (elegido.HasValue)
                 {
+                    System.Windows.Media.Color c = elegido.Value;
                     setCol(c);
                     swatch.Background = new System.Windows.Media.SolidColorBrush(c);
                 }

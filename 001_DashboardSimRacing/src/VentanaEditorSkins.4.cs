@@ -1,7 +1,7 @@
 /*
  * Holds the handlers behind the livery editor's dialogs and its generate button, as nested classes
  * whose fields keep the controls and values each handler reads. Team colour profiles are saved by
- * upsert on a case-insensitive name or deleted, then written through GuardarPerfilesAdn, with agi
+ * upsert on a case-insensitive name or deleted, then written through GuardarPerfilesAdn, with RecargarComboAdn
  * called afterwards. Generation first removes the layers made by the previous attempt. It copies
  * the inputs it needs on the UI thread and renders the zone map, painted livery and wear on a
  * worker thread. It then adds livery, logo and wear layers and records them for the next attempt.
@@ -22,7 +22,7 @@ namespace DashboardSimRacing
 {
     public partial class VentanaEditorSkins : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
-        private sealed partial class fk
+        private sealed partial class ContextoGeneradorDiseno
         {
             /// <summary>
             /// Asks for a profile name in a modal dialog, then stores the current three colours,
@@ -31,7 +31,7 @@ namespace DashboardSimRacing
             /// </summary>
             internal void agk(object s, System.Windows.RoutedEventArgs ev)
             {
-                System.Windows.Window dlgNom = this.afy.CrearDialogoOscuro(this.afy.L("Guardar ADN de Equipo", "Save Team DNA", "Sauver ADN d'Équipe", "Salva DNA Team", "Team-DNA speichern"), 380d, 175d);
+                System.Windows.Window dlgNom = this.ventana.CrearDialogoOscuro(this.ventana.L("Guardar ADN de Equipo", "Save Team DNA", "Sauver ADN d'Équipe", "Salva DNA Team", "Team-DNA speichern"), 380d, 175d);
                 System.Windows.Controls.StackPanel panel = new System.Windows.Controls.StackPanel
                 {
                     Margin = new System.Windows.Thickness(16d)
@@ -39,10 +39,10 @@ namespace DashboardSimRacing
                 // Combo index 0 is not a profile, so index n maps to perfilesAdn[n - 1]; with
                 // nothing chosen, the field is prefilled with a default team name.
                 string nombreInicial = this.cmbAdn.SelectedIndex > 0 ? this.perfilesAdn[this.cmbAdn.SelectedIndex - 1].Nombre : "Mi Equipo GT3";
-                System.Windows.Controls.TextBox txtNombre = this.afy.CrearCampoTexto(panel, this.afy.L("Nombre del perfil de equipo:", "Team profile name:", "Nom du profil :", "Nome profilo team:", "Name des Team-Profils:"), nombreInicial);
+                System.Windows.Controls.TextBox txtNombre = this.ventana.CrearCampoTexto(panel, this.ventana.L("Nombre del perfil de equipo:", "Team profile name:", "Nom du profil :", "Nome profilo team:", "Name des Team-Profils:"), nombreInicial);
                 System.Windows.Controls.Button boton = new System.Windows.Controls.Button
                 {
-                    Content = ("✔ " + this.afy.L("Guardar perfil", "Save profile", "Enregistrer", "Salva profilo", "Profil speichern")),
+                    Content = ("✔ " + this.ventana.L("Guardar perfil", "Save profile", "Enregistrer", "Salva profilo", "Profil speichern")),
                     Height = 32d,
                     Margin = new System.Windows.Thickness(0d, 10d, 0d, 0d),
                     Background = VentanaEditorSkins.BrushHex("#10B981"),
@@ -85,12 +85,12 @@ namespace DashboardSimRacing
                 int idx = this.perfilesAdn.FindIndex(p => p.Nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase));
                 if (idx >= 0) this.perfilesAdn[idx] = perfil; else this.perfilesAdn.Add(perfil);
 
-                this.afy.GuardarPerfilesAdn(this.perfilesAdn);
-                this.agi(nombre);
-                this.txtEstadoGen.Text = "💾 " + this.afy.L("ADN guardado", "DNA saved", "ADN enregistré", "DNA salvato", "DNA gespeichert") + ": " + nombre;
+                this.ventana.GuardarPerfilesAdn(this.perfilesAdn);
+                this.RecargarComboAdn(nombre);
+                this.txtEstadoGen.Text = "💾 " + this.ventana.L("ADN guardado", "DNA saved", "ADN enregistré", "DNA salvato", "DNA gespeichert") + ": " + nombre;
             }
             /// <summary>
-            /// Deletes the profile selected in cmbAdn, persists the shortened list and calls agi
+            /// Deletes the profile selected in cmbAdn, persists the shortened list and calls RecargarComboAdn
             /// with null.
             /// </summary>
             internal void agl(object s, System.Windows.RoutedEventArgs ev)
@@ -103,9 +103,9 @@ namespace DashboardSimRacing
                 // The name is read before removal so the status line can still show it.
                 string nom = this.perfilesAdn[idx].Nombre;
                 this.perfilesAdn.RemoveAt(idx);
-                this.afy.GuardarPerfilesAdn(this.perfilesAdn);
-                this.agi(null);
-                this.txtEstadoGen.Text = "🗑 " + this.afy.L("ADN eliminado", "DNA deleted", "ADN supprimé", "DNA eliminato", "DNA gelöscht") + ": " + nom;
+                this.ventana.GuardarPerfilesAdn(this.perfilesAdn);
+                this.RecargarComboAdn(null);
+                this.txtEstadoGen.Text = "🗑 " + this.ventana.L("ADN eliminado", "DNA deleted", "ADN supprimé", "DNA eliminato", "DNA gelöscht") + ": " + nom;
             }
             /// <summary>
             /// Builds a livery for the current car from the chosen design, colours and logos, with
@@ -119,14 +119,14 @@ namespace DashboardSimRacing
                 // overlapping generation.
                 this.btnCrear.IsEnabled = false;
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
-                this.txtEstadoGen.Text = this.afy.L("Generando pintura 3D y colocando logos...", "Generating 3D paint and placing logos...", "Génération en cours...", "Generazione in corso...", "Erstelle Design...");
+                this.txtEstadoGen.Text = this.ventana.L("Generando pintura 3D y colocando logos...", "Generating 3D paint and placing logos...", "Génération en cours...", "Generazione in corso...", "Erstelle Design...");
                 try
                 {
                     // Se eliminan las capas autogeneradas en el intento previo antes de crear la nueva librea
-                    this.afy.GuardarEstadoUndo();
+                    this.ventana.GuardarEstadoUndo();
                     foreach (var c in this.capasGeneradasUltimoIntento)
                     {
-                        this.afy.capas.Remove(c);
+                        this.ventana.capas.Remove(c);
                     }
                     this.capasGeneradasUltimoIntento.Clear();
 
@@ -167,28 +167,28 @@ namespace DashboardSimRacing
                     // The body tint depends on the mode: a transparent tint at zero strength plus
                     // a base silhouette colour in clean-silhouette mode, full strength in direct
                     // solid-paint mode, and 0.85 otherwise.
-                    if (this.afy.EstaEnModoSiluetaLimpia())
+                    if (this.ventana.EstaEnModoSiluetaLimpia())
                     {
-                        this.afy.AplicarTinteCarroceria(Colors.Transparent, 0);
-                        this.afy.AplicarColorSiluetaBase(colBase);
+                        this.ventana.AplicarTinteCarroceria(Colors.Transparent, 0);
+                        this.ventana.AplicarColorSiluetaBase(colBase);
                     }
-                    else if (this.afy.EsModoPinturaSolidaDirecta())
+                    else if (this.ventana.EsModoPinturaSolidaDirecta())
                     {
-                        this.afy.AplicarTinteCarroceria(colBase, 1.0);
+                        this.ventana.AplicarTinteCarroceria(colBase, 1.0);
                     }
                     else
                     {
-                        this.afy.AplicarTinteCarroceria(colBase, 0.85);
+                        this.ventana.AplicarTinteCarroceria(colBase, 0.85);
                     }
                     // By the time this throws, the previous attempt's layers are already gone and
                     // the tint has already changed. Only the status text reports the error.
-                    if (this.afy.piezaKN5Actual == null || this.afy.piezaKN5Actual.UVDanadoOProtegido)
+                    if (this.ventana.piezaKN5Actual == null || this.ventana.piezaKN5Actual.UVDanadoOProtegido)
                     {
                         throw new InvalidOperationException(
-                            this.afy.L("Este coche no tiene un modelo 3D .kn5 válido para generar la librea.", "This car has no valid .kn5 3D model to generate the livery.",
+                            this.ventana.L("Este coche no tiene un modelo 3D .kn5 válido para generar la librea.", "This car has no valid .kn5 3D model to generate the livery.",
                                        "Cette voiture n'a pas de modèle 3D .kn5 valide.", "Questa auto non ha un modello 3D .kn5 valido.", "Dieses Auto hat kein gültiges .kn5-3D-Modell."));
                     }
-                    var piezaLocal = this.afy.piezaKN5Actual;
+                    var piezaLocal = this.ventana.piezaKN5Actual;
                     // The zone map is reused only when the cached piece is the current one, so
                     // analysis runs once per car model.
                     EditorSkinsKN5.MapaZonasCoche cacheLocal = (piezaCacheZonas == piezaLocal) ? mapaCacheZonas : null;
@@ -225,7 +225,7 @@ namespace DashboardSimRacing
 
                     if (libreaData != null)
                     {
-                        string nombreDiseno = this.agg(estiloElegido);
+                        string nombreDiseno = this.NombreDiseno(estiloElegido);
                         var capaLibrea = new VentanaEditorSkins.CapaVinilo
                         {
                             Nombre = $"🎨 {nombreDiseno}",
@@ -237,7 +237,7 @@ namespace DashboardSimRacing
                         };
                         // The livery goes to the end of the list, while logos and wear are
                         // inserted at index 0.
-                        this.afy.capas.Add(capaLibrea);
+                        this.ventana.capas.Add(capaLibrea);
                         this.capasGeneradasUltimoIntento.Add(capaLibrea);
                     }
 
@@ -245,7 +245,7 @@ namespace DashboardSimRacing
                     // Plain-base mode passes the fixed style 5 instead of a design index. The
                     // attempt number seeds logo placement, and the language code comes from the
                     // same L selector used for labels.
-                    var logosGenerados = EditorSkinsBiblioteca.GenerarLogosLibreaProfesional(mapa, logosIds, soloLiso ? 5 : estiloElegido, capturedIntentoActual, this.afy.L("es", "en", "fr", "it", "de"));
+                    var logosGenerados = EditorSkinsBiblioteca.GenerarLogosLibreaProfesional(mapa, logosIds, soloLiso ? 5 : estiloElegido, capturedIntentoActual, this.ventana.L("es", "en", "fr", "it", "de"));
 
                     for (int i = 0; i < logosGenerados.Count; i++)
                     {
@@ -263,7 +263,7 @@ namespace DashboardSimRacing
                         };
                         // Inserting each logo at index 0 reverses their order: logos A then B end
                         // up as [B, A, ..., livery].
-                        this.afy.capas.Insert(0, vCapa);
+                        this.ventana.capas.Insert(0, vCapa);
                         this.capasGeneradasUltimoIntento.Add(vCapa);
                     }
 
@@ -271,7 +271,7 @@ namespace DashboardSimRacing
                     {
                         var capaWear = new VentanaEditorSkins.CapaVinilo
                         {
-                            Nombre = $"🏁 {this.afy.L("Desgaste", "Wear", "Usure", "Usura", "Abnutzung")} {horas}h",
+                            Nombre = $"🏁 {this.ventana.L("Desgaste", "Wear", "Usure", "Usura", "Abnutzung")} {horas}h",
                             Imagen = desgasteData,
                             Width = 2048d,
                             Height = 2048d,
@@ -280,23 +280,23 @@ namespace DashboardSimRacing
                         };
                         // Inserted after the logos, the wear layer ends up first in the list, e.g.
                         // [wear, B, A, ..., livery].
-                        this.afy.capas.Insert(0, capaWear);
+                        this.ventana.capas.Insert(0, capaWear);
                         this.capasGeneradasUltimoIntento.Add(capaWear);
                     }
                     // Visuals are rebuilt only after every layer change, then the selection is
                     // cleared and a 3D refresh is requested.
-                    this.afy.ReconstruirVisualesCapas();
-                    this.afy.SeleccionarCapa(null);
-                    this.afy.SolicitarActualizacion3DEnVivo();
+                    this.ventana.ReconstruirVisualesCapas();
+                    this.ventana.SeleccionarCapa(null);
+                    this.ventana.SolicitarActualizacion3DEnVivo();
 
-                    string etiquetaEstilo = soloLiso ? this.afy.L("Base lisa", "Solid base", "Base unie", "Base uniforme", "Uni-Basis") : this.agg(estiloElegido);
-                    this.txtEstadoGen.Text = $"✔ {etiquetaEstilo} ({logosGenerados.Count} {this.afy.L("logos", "logos", "logos", "loghi", "Logos")})";
+                    string etiquetaEstilo = soloLiso ? this.ventana.L("Base lisa", "Solid base", "Base unie", "Base uniforme", "Uni-Basis") : this.NombreDiseno(estiloElegido);
+                    this.txtEstadoGen.Text = $"✔ {etiquetaEstilo} ({logosGenerados.Count} {this.ventana.L("logos", "logos", "logos", "loghi", "Logos")})";
                     // The button changes to its "recreate" label and colours only after the first
                     // successful run.
                     if (!this.yaCreado)
                     {
                         this.yaCreado = true;
-                        this.btnCrear.Content = this.afy.L("Volver a crear", "Recreate", "Recréer", "Ricrea", "Neu erstellen");
+                        this.btnCrear.Content = this.ventana.L("Volver a crear", "Recreate", "Recréer", "Ricrea", "Neu erstellen");
                         this.btnCrear.Background = VentanaEditorSkins.BrushHex("#0284C7");
                         this.btnCrear.Foreground = System.Windows.Media.Brushes.White;
                     }
@@ -325,7 +325,7 @@ namespace DashboardSimRacing
             public System.Func<System.Windows.Media.Color> getCol;
             public string texto;
             public System.Action<System.Windows.Media.Color> setCol;
-            public VentanaEditorSkins.fk agn;
+            public VentanaEditorSkins.ContextoGeneradorDiseno agn;
             internal void ago()
             {
                 this.swatch.Background = new SolidColorBrush(this.getCol());
@@ -336,7 +336,7 @@ namespace DashboardSimRacing
             /// </summary>
             internal void agp(object s, System.Windows.RoutedEventArgs ev)
             {
-                System.Nullable<System.Windows.Media.Color> elegido = this.agn.afy.AbrirPaletaColoresGrande(this.texto, this.getCol());
+                System.Nullable<System.Windows.Media.Color> elegido = this.agn.ventana.AbrirPaletaColoresGrande(this.texto, this.getCol());
                 if (elegido.HasValue)
                 {
                     this.setCol(elegido.Value);

@@ -391,7 +391,7 @@ namespace DashboardSimRacing
 
             Color colorContraste = esLogoOscuro ? Colors.White : Color.FromRgb(15, 23, 42);
 
-            CustomDialogWindow dlg = CrearDialogoOscuro("⚡ " + L("Auto-Contraste de Logo",
+            Window dlg = CrearDialogoOscuro("⚡ " + L("Auto-Contraste de Logo",
                 "Logo Auto-Contrast", 
                 "Auto-Contraste Logo",
                 "Auto-Contrasto Logo",

@@ -1,9 +1,9 @@
 /*
  * Builds two dialogs for the livery editor window and keeps its undo history. The colour picker is
  * a modal window. A palette-button grid and three RGB sliders all write into one shared
- * PaletaColoresDialogo object, and the caller reads the chosen colour back from it once ShowDialog
+ * ContextoSelectorRgb object, and the caller reads the chosen colour back from it once ShowDialog
  * returns. The livery generator is a modeless window. Its controls and per-session state are
- * stored on a GeneradorSkinDialogo object, and all the generator's work happens later in that
+ * stored on a ContextoGeneradorDiseno object, and all the generator's work happens later in that
  * object's event handlers. The undo helpers snapshot paint bytes, cloned vinyl layers and tint
  * settings onto a bounded undo list, and clear the redo list on every new snapshot.
  */
@@ -25,7 +25,7 @@ namespace DashboardSimRacing {
         /// </summary>
         private System.Windows.Media.Color? AbrirPaletaColoresGrande(
             string titulo, System.Windows.Media.Color colorInicial) {
-            PaletaColoresDialogo paleta = new PaletaColoresDialogo();
+            ContextoSelectorRgb paleta = new ContextoSelectorRgb();
             Window window1 = new Window();
             window1.Title = titulo;
             window1.Width = 460.0;
@@ -78,11 +78,11 @@ namespace DashboardSimRacing {
             UniformGrid uniformGrid = new UniformGrid();
             uniformGrid.Columns = 9;
             uniformGrid.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-            // Each swatch gets its own BotonColorPaleta that holds its colour, so its Click
+            // Each swatch gets its own ContextoMuestraColor that holds its colour, so its Click
             // handler knows which colour was picked without reading the button's brush.
             foreach (string hexColor in PaletaProColores.Colores72) {
-                BotonColorPaleta botonColor = new BotonColorPaleta();
-                botonColor.paleta = paleta;
+                ContextoMuestraColor botonColor = new ContextoMuestraColor();
+                botonColor.selector = paleta;
                 // ColorConverter.ConvertFromString throws on a string it cannot parse, which would
                 // abort this method before the window appears.
                 botonColor.cLocal = (System.Windows.Media.Color)ColorConverter.ConvertFromString(hexColor);
@@ -96,27 +96,27 @@ namespace DashboardSimRacing {
                 // palette list.
                 button1.ToolTip = hexColor;
                 button1.Cursor = System.Windows.Input.Cursors.Hand;
-                button1.Click += new RoutedEventHandler(botonColor.ColorClick);
+                button1.Click += new RoutedEventHandler(botonColor.Muestra_Click);
                 Button element = button1;
                 uniformGrid.Children.Add(element);
             }
             paleta.root.Children.Add(uniformGrid);
-            (Slider slider, TextBlock textBlock) = paleta.FilaSlider("R", System.Windows.Media.Color.FromRgb(248, 113, 113), paleta.elegido.R);
+            (Slider slider, TextBlock textBlock) = paleta.CrearFilaCanal("R", System.Windows.Media.Color.FromRgb(248, 113, 113), paleta.elegido.R);
             paleta.slR = slider;
             paleta.tbR = textBlock;
-            (paleta.slG, paleta.tbG) = paleta.FilaSlider("G", System.Windows.Media.Color.FromRgb(74, 222, 128), paleta.elegido.G);
-            (paleta.slB, paleta.tbB) = paleta.FilaSlider("B", System.Windows.Media.Color.FromRgb(96, 165, 250), paleta.elegido.B);
+            (paleta.slG, paleta.tbG) = paleta.CrearFilaCanal("G", System.Windows.Media.Color.FromRgb(74, 222, 128), paleta.elegido.G);
+            (paleta.slB, paleta.tbB) = paleta.CrearFilaCanal("B", System.Windows.Media.Color.FromRgb(96, 165, 250), paleta.elegido.B);
             // One handler instance serves all three sliders, so SliderCambiado must work out the
             // new colour from the slider fields rather than from which sender fired.
-            RoutedPropertyChangedEventHandler<double> changedEventHandler = new RoutedPropertyChangedEventHandler<double>(paleta.SliderCambiado);
+            RoutedPropertyChangedEventHandler<double> changedEventHandler = new RoutedPropertyChangedEventHandler<double>(paleta.Slider_ValueChanged);
             paleta.slR.ValueChanged += changedEventHandler;
             paleta.slG.ValueChanged += changedEventHandler;
             paleta.slB.ValueChanged += changedEventHandler;
             // Sinc is called only after all three sliders and their handlers exist, so the first
             // sync can reach every control.
-            paleta.Sinc(paleta.elegido, true);
+            paleta.AplicarColor(paleta.elegido, true);
             Button button2 = new Button();
-            button2.Content = "✔ " + VentanaEditorSkins.L("Aplicar color", "Apply color", "Appliquer", "Applica colore", "Farbe anwenden");
+            button2.Content = "✔ " + L("Aplicar color", "Apply color", "Appliquer", "Applica colore", "Farbe anwenden");
             button2.Height = 34.0;
             button2.Margin = new Thickness(0.0, 12.0, 0.0, 0.0);
             button2.Background = (Brush)VentanaEditorSkins.BrushHex("#10B981");
@@ -127,7 +127,7 @@ namespace DashboardSimRacing {
             Button btnAceptar = button2;
             // The apply button's handler is on paleta and is the path that can set aceptado to
             // true.
-            btnAceptar.Click += new RoutedEventHandler(paleta.AceptarClick);
+            btnAceptar.Click += new RoutedEventHandler(paleta.BtnAceptar_Click);
             paleta.root.Children.Add(btnAceptar);
             paleta.dlgCol.Content = paleta.root;
             // ShowDialog blocks until the window closes, so the fields read on the next line
@@ -143,17 +143,17 @@ namespace DashboardSimRacing {
         /// the controls are built and the handlers are wired.
         /// </summary>
         private void AbrirGeneradorSkinAleatoria() {
-            GeneradorSkinDialogo generador = new GeneradorSkinDialogo();
+            ContextoGeneradorDiseno generador = new ContextoGeneradorDiseno();
             generador.ventana = this;
             if (this.simuladorActual != SimuladorEditor.AssettoCorsa) {
-                System.Windows.MessageBox.Show(VentanaEditorSkins.L("El Generador Inteligente 3D solo está disponible para Assetto Corsa (los demás simuladores cifran sus modelos 3D).", "The 3D Smart Generator is only available for Assetto Corsa (other sims encrypt their 3D models).", "Le Générateur Intelligent 3D est réservé à Assetto Corsa.", "Il Generatore Intelligente 3D è disponibile solo per Assetto Corsa.", "Der 3D-Generator ist nur für Assetto Corsa verfügbar."), "FENSAVEX Studio Pro", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                System.Windows.MessageBox.Show(L("El Generador Inteligente 3D solo está disponible para Assetto Corsa (los demás simuladores cifran sus modelos 3D).", "The 3D Smart Generator is only available for Assetto Corsa (other sims encrypt their 3D models).", "Le Générateur Intelligent 3D est réservé à Assetto Corsa.", "Il Generatore Intelligente 3D è disponibile solo per Assetto Corsa.", "Der 3D-Generator ist nur für Assetto Corsa verfügbar."), "FENSAVEX Studio Pro", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             else if (this.piezaKN5Actual is null || this.piezaKN5Actual.UVDanadoOProtegido) {
-                System.Windows.MessageBox.Show(VentanaEditorSkins.L("Selecciona primero un coche de Assetto Corsa con modelo 3D .kn5 válido y sin UV protegido.", "Select an Assetto Corsa car with a valid, unprotected .kn5 3D model first.", "Sélectionnez d'abord une voiture Assetto Corsa avec un modèle .kn5 valide.", "Seleziona prima un'auto di Assetto Corsa con modello .kn5 valido.", "Wähle zuerst ein Assetto Corsa-Auto mit gültigem .kn5-3D-Modell."), "FENSAVEX Studio Pro", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                System.Windows.MessageBox.Show(L("Selecciona primero un coche de Assetto Corsa con modelo 3D .kn5 válido y sin UV protegido.", "Select an Assetto Corsa car with a valid, unprotected .kn5 3D model first.", "Sélectionnez d'abord une voiture Assetto Corsa avec un modèle .kn5 valide.", "Seleziona prima un'auto di Assetto Corsa con modello .kn5 valido.", "Wähle zuerst ein Assetto Corsa-Auto mit gültigem .kn5-3D-Modell."), "FENSAVEX Studio Pro", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             else {
                 Window window1 = new Window();
-                window1.Title = VentanaEditorSkins.L("Generador Inteligente de Skin", "Smart Livery Generator", "Générateur de Livrée Intelligent", "Generatore Livrea Intelligente", "Intelligenter Lackierungs-Generator");
+                window1.Title = L("Generador Inteligente de Skin", "Smart Livery Generator", "Générateur de Livrée Intelligent", "Generatore Livrea Intelligente", "Intelligenter Lackierungs-Generator");
                 window1.Width = 460.0;
                 window1.Height = 620.0;
                 window1.Owner = this;
@@ -193,7 +193,7 @@ namespace DashboardSimRacing {
                 DockPanel.SetDock(generador.txtEstadoGen, Dock.Bottom);
                 contenedorDlg.Children.Add(generador.txtEstadoGen);
                 generador.btnCrear = new Button();
-                generador.btnCrear.Content = VentanaEditorSkins.L("Crear", "Create", "Créer", "Crea", "Erstellen");
+                generador.btnCrear.Content = L("Crear", "Create", "Créer", "Crea", "Erstellen");
                 generador.btnCrear.Height = 38.0;
                 generador.btnCrear.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
                 generador.btnCrear.Background = (Brush)VentanaEditorSkins.BrushHex("#10B981");
@@ -218,7 +218,7 @@ namespace DashboardSimRacing {
                 generador.colSec1 = this.colorActivo.R + this.colorActivo.G + this.colorActivo.B > 380 ? System.Windows.Media.Color.FromRgb(220, 38, 38) : System.Windows.Media.Colors.White;
                 generador.colSec2 = System.Windows.Media.Color.FromRgb(245, 158, 11);
                 stackDlg.Children.Add(new TextBlock() {
-                    Text = "🧬 " + VentanaEditorSkins.L("ADN de Equipo (clonar diseño a otros coches):", "Team DNA (clone livery to other cars):", "ADN d'Équipe (cloner sur d'autres voitures) :", "DNA Team (clona su altre auto):", "Team-DNA (Design auf andere Autos klonen):"),
+                    Text = "🧬 " + L("ADN de Equipo (clonar diseño a otros coches):", "Team DNA (clone livery to other cars):", "ADN d'Équipe (cloner sur d'autres voitures) :", "DNA Team (clona su altre auto):", "Team-DNA (Design auf andere Autos klonen):"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#38BDF8"),
                     FontSize = 11.5,
                     FontWeight = System.Windows.FontWeights.SemiBold,
@@ -246,7 +246,7 @@ namespace DashboardSimRacing {
                 generador.cmbAdn.Foreground = (Brush)VentanaEditorSkins.BrushHex("#0F172A");
                 generador.cmbAdn.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
                 Button button1 = new Button();
-                button1.Content = "💾 " + VentanaEditorSkins.L("Guardar", "Save", "Sauver", "Salva", "Speichern");
+                button1.Content = "💾 " + L("Guardar", "Save", "Sauver", "Salva", "Speichern");
                 button1.Height = 30.0;
                 button1.Padding = new Thickness(8.0, 0.0, 8.0, 0.0);
                 button1.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
@@ -265,7 +265,7 @@ namespace DashboardSimRacing {
                 button2.Foreground = System.Windows.Media.Brushes.White;
                 button2.BorderThickness = new Thickness(0.0);
                 button2.Cursor = System.Windows.Input.Cursors.Hand;
-                button2.ToolTip = VentanaEditorSkins.L("Eliminar perfil ADN seleccionado", "Delete selected DNA profile", "Supprimer le profil ADN", "Elimina profilo DNA", "Ausgewähltes DNA-Profil löschen");
+                button2.ToolTip = L("Eliminar perfil ADN seleccionado", "Delete selected DNA profile", "Supprimer le profil ADN", "Elimina profilo DNA", "Ausgewähltes DNA-Profil löschen");
                 Button btnBorrarAdn = button2;
                 Grid.SetColumn(generador.cmbAdn, 0);
                 Grid.SetColumn(btnGuardarAdn, 1);
@@ -275,7 +275,7 @@ namespace DashboardSimRacing {
                 grid1.Children.Add(btnBorrarAdn);
                 stackDlg.Children.Add(grid1);
                 stackDlg.Children.Add(new TextBlock() {
-                    Text = VentanaEditorSkins.L("Colores de la librea:", "Livery colors:", "Couleurs de la livrée :", "Colori della livrea:", "Lackierungsfarben:"),
+                    Text = L("Colores de la librea:", "Livery colors:", "Couleurs de la livrée :", "Colori della livrea:", "Lackierungsfarben:"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#CBD5E1"),
                     FontSize = 11.5,
                     FontWeight = System.Windows.FontWeights.SemiBold,
@@ -290,12 +290,12 @@ namespace DashboardSimRacing {
                 // Each FilaColor row gets a getter and setter bound to one of generador's three
                 // colour fields, so edits in the row write straight into the values the generator
                 // will use.
-                uniformGrid.Children.Add(generador.FilaColor(VentanaEditorSkins.L("Base", "Base", "Base", "Base", "Basis"), new Func<System.Windows.Media.Color>(generador.ObtenerColorBase), new Action<System.Windows.Media.Color>(generador.AsignarColorBase)));
-                uniformGrid.Children.Add(generador.FilaColor(VentanaEditorSkins.L("Color 2", "Color 2", "Couleur 2", "Colore 2", "Farbe 2"), new Func<System.Windows.Media.Color>(generador.ObtenerColorSec1), new Action<System.Windows.Media.Color>(generador.AsignarColorSec1)));
-                uniformGrid.Children.Add(generador.FilaColor(VentanaEditorSkins.L("Color 3", "Color 3", "Couleur 3", "Colore 3", "Farbe 3"), new Func<System.Windows.Media.Color>(generador.ObtenerColorSec2), new Action<System.Windows.Media.Color>(generador.AsignarColorSec2)));
+                uniformGrid.Children.Add(generador.CrearBotonColor(L("Base", "Base", "Base", "Base", "Basis"), new Func<System.Windows.Media.Color>(generador.ObtenerColBase), new Action<System.Windows.Media.Color>(generador.AsignarColBase)));
+                uniformGrid.Children.Add(generador.CrearBotonColor(L("Color 2", "Color 2", "Couleur 2", "Colore 2", "Farbe 2"), new Func<System.Windows.Media.Color>(generador.ObtenerColSec1), new Action<System.Windows.Media.Color>(generador.AsignarColSec1)));
+                uniformGrid.Children.Add(generador.CrearBotonColor(L("Color 3", "Color 3", "Couleur 3", "Colore 3", "Farbe 3"), new Func<System.Windows.Media.Color>(generador.ObtenerColSec2), new Action<System.Windows.Media.Color>(generador.AsignarColSec2)));
                 stackDlg.Children.Add(uniformGrid);
                 stackDlg.Children.Add(new TextBlock() {
-                    Text = VentanaEditorSkins.L("Diseño de pintura de carrocería (proyección 3D):", "Car body paint design (3D projection):", "Design de carrosserie (projection 3D) :", "Design carrozzeria (proiezione 3D):", "Karosserie-Design (3D-Projektion):"),
+                    Text = L("Diseño de pintura de carrocería (proyección 3D):", "Car body paint design (3D projection):", "Design de carrosserie (projection 3D) :", "Design carrozzeria (proiezione 3D):", "Karosserie-Design (3D-Projektion):"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#CBD5E1"),
                     FontSize = 11.5,
                     FontWeight = System.Windows.FontWeights.SemiBold,
@@ -309,18 +309,18 @@ namespace DashboardSimRacing {
                 // Item 0 is the random option. Items 1 to N are the N named designs, with item k
                 // being design k-1. The final item, N+1, is the plain base-colour option. Any code
                 // that reads SelectedIndex has to follow this offset.
-                generador.cmbDiseno3D.Items.Add("🎲 " + VentanaEditorSkins.L("Aleatorio (rotar los 6 diseños)", "Random (cycle all 6 designs)", "Aléatoire (6 designs)", "Casuale (ruota i 6 design)", "Zufällig (alle 6 Designs)"));
+                generador.cmbDiseno3D.Items.Add("🎲 " + L("Aleatorio (rotar los 6 diseños)", "Random (cycle all 6 designs)", "Aléatoire (6 designs)", "Casuale (ruota i 6 design)", "Zufällig (alle 6 Designs)"));
                 for (int index = 0; index < EditorSkinsKN5.NombresDisenosLibrea3D.Length; ++index) {
-                    generador.cmbDiseno3D.Items.Add(generador.NombreDisenoCarroceria(index));
+                    generador.cmbDiseno3D.Items.Add(generador.NombreDiseno(index));
                 }
-                generador.cmbDiseno3D.Items.Add(VentanaEditorSkins.L("Solo color base liso (sin diseño 3D)", "Solid base color only (no 3D design)", "Couleur de base unie uniquement", "Solo colore base uniforme", "Nur einfarbige Basisfarbe"));
+                generador.cmbDiseno3D.Items.Add(L("Solo color base liso (sin diseño 3D)", "Solid base color only (no 3D design)", "Couleur de base unie uniquement", "Solo colore base uniforme", "Nur einfarbige Basisfarbe"));
                 // Random is preselected, so Create works without the user touching this combo.
                 generador.cmbDiseno3D.SelectedIndex = 0;
                 stackDlg.Children.Add(generador.cmbDiseno3D);
                 DockPanel dockPanel1 = new DockPanel();
                 dockPanel1.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
                 generador.lblHorasDesgaste = new TextBlock() {
-                    Text = VentanaEditorSkins.L("0h (Nuevo)", "0h (Brand new)", "0h (Neuf)", "0h (Nuovo)", "0h (Neu)"),
+                    Text = L("0h (Nuevo)", "0h (Brand new)", "0h (Neuf)", "0h (Nuovo)", "0h (Neu)"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#F59E0B"),
                     FontSize = 11.0,
                     FontWeight = System.Windows.FontWeights.Bold
@@ -330,7 +330,7 @@ namespace DashboardSimRacing {
                 DockPanel.SetDock(generador.lblHorasDesgaste, Dock.Right);
                 dockPanel1.Children.Add(generador.lblHorasDesgaste);
                 dockPanel1.Children.Add(new TextBlock() {
-                    Text = "🏁 " + VentanaEditorSkins.L("Modo 24h (Desgaste y suciedad):", "24h Race Mode (Wear & dirt):", "Mode 24h (Usure et saleté) :", "Modalità 24h (Usura e sporco):", "24h-Modus (Abnutzung & Schmutz):"),
+                    Text = "🏁 " + L("Modo 24h (Desgaste y suciedad):", "24h Race Mode (Wear & dirt):", "Mode 24h (Usure et saleté) :", "Modalità 24h (Usura e sporco):", "24h-Modus (Abnutzung & Schmutz):"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#CBD5E1"),
                     FontSize = 11.5,
                     FontWeight = System.Windows.FontWeights.SemiBold
@@ -345,10 +345,10 @@ namespace DashboardSimRacing {
                 generador.sliderDesgaste24h.TickFrequency = 6.0;
                 generador.sliderDesgaste24h.IsSnapToTickEnabled = false;
                 generador.sliderDesgaste24h.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-                generador.sliderDesgaste24h.ValueChanged += new RoutedPropertyChangedEventHandler<double>(generador.SliderDesgasteCambiado);
+                generador.sliderDesgaste24h.ValueChanged += new RoutedPropertyChangedEventHandler<double>(generador.SliderDesgaste_ValueChanged);
                 stackDlg.Children.Add(generador.sliderDesgaste24h);
                 stackDlg.Children.Add(new TextBlock() {
-                    Text = VentanaEditorSkins.L("Logos de 'Mis Vinilos' a incluir:", "Logos from 'My Vinyls' to include:", "Logos de 'Mes Vinyles' à inclure :", "Loghi da 'I Miei Adesivi':", "Logos aus 'Meine Vinyls':"),
+                    Text = L("Logos de 'Mis Vinilos' a incluir:", "Logos from 'My Vinyls' to include:", "Logos de 'Mes Vinyles' à inclure :", "Loghi da 'I Miei Adesivi':", "Logos aus 'Meine Vinyls':"),
                     Foreground = (Brush)VentanaEditorSkins.BrushHex("#CBD5E1"),
                     FontSize = 11.5,
                     FontWeight = System.Windows.FontWeights.SemiBold,
@@ -361,7 +361,7 @@ namespace DashboardSimRacing {
                 StackPanel stackPanel1 = new StackPanel();
                 if (viniloPersonalGuardadoList.Count == 0) {
                     stackPanel1.Children.Add(new TextBlock() {
-                        Text = VentanaEditorSkins.L("No tienes vinilos guardados en 'Mis Vinilos'.", "No saved vinyls in 'My Vinyls'.", "Aucun vinyle enregistré.", "Nessun adesivo salvato.", "Keine eigenen Vinyls gespeichert."),
+                        Text = L("No tienes vinilos guardados en 'Mis Vinilos'.", "No saved vinyls in 'My Vinyls'.", "Aucun vinyle enregistré.", "Nessun adesivo salvato.", "Keine eigenen Vinyls gespeichert."),
                         Foreground = (Brush)VentanaEditorSkins.BrushHex("#94A3B8"),
                         FontSize = 11.0,
                         Margin = new Thickness(8.0)
@@ -427,13 +427,13 @@ namespace DashboardSimRacing {
                 // The combo is filled while its SelectionChanged handler is not yet attached, so
                 // any selection set during this first fill does not reach CmbAdnSeleccionCambiada.
                 generador.actualizandoComboAdn = false;
-                generador.RefrescarComboAdn(null);
-                generador.cmbAdn.SelectionChanged += new SelectionChangedEventHandler(generador.CmbAdnSeleccionCambiada);
-                btnGuardarAdn.Click += new RoutedEventHandler(generador.BtnGuardarAdnClick);
-                btnBorrarAdn.Click += new RoutedEventHandler(generador.BtnBorrarAdnClick);
+                generador.RecargarComboAdn(null);
+                generador.cmbAdn.SelectionChanged += new SelectionChangedEventHandler(generador.CmbAdn_SelectionChanged);
+                btnGuardarAdn.Click += new RoutedEventHandler(generador.agk);
+                btnBorrarAdn.Click += new RoutedEventHandler(generador.agl);
                 // All handlers are attached only after every control they use has been assigned on
                 // generador.
-                generador.btnCrear.Click += new RoutedEventHandler(generador.BtnCrearClick);
+                generador.btnCrear.Click += new RoutedEventHandler(generador.agm);
                 scrollDlg.Content = stackDlg;
                 contenedorDlg.Children.Add(scrollDlg);
                 dlgW.Content = contenedorDlg;

@@ -318,17 +318,18 @@ namespace DashboardSimRacing
                 BorderThickness = new Thickness(0),
                 Cursor = Cursors.Hand
             };
-            // Switches the marker tool to fill mode with an opaque background and relabels the
-            // tool, then closes the dialog. The fill itself happens later, on a click on the
+            // Makes the preview texture the bucket fill, switches to the paint bucket and says so
+            // in the status bar, then closes the dialog. The fill itself happens later, on a click on the
             // canvas.
             btnUsarRelleno.Click += (_, _) =>
             {
                 var pbUrl = new CapaVinilo(GenerarTexturaProcedural(cmbTipo.SelectedIndex, 380, 220, (int)slEscala.Value, slAngulo.Value, colorActivo), "Procedural Preview") { UriPath = $"PROCEDURAL_{cmbTipo.SelectedIndex}_{(int)slEscala.Value}_{(int)slAngulo.Value}" };
-                herramientaRotulador = HerramientaRotulador.Relleno;
-                fondoTransparenteDibujo = false;
-                labelsHerramienta[herramientaRotulador].Text = L("Rellenando (Procedural)...", "Filling (Procedural)...", "Remplissage (Procédural)...", "Riempimento (Procedurale)...", "Füllung (Prozedural)...");
+                texturaRellenoActiva = pbUrl.Imagen;
+                nombreTexturaRellenoActiva = pbUrl.UriPath;
+                SeleccionarHerramienta(HerramientaEditor.BotePintura);
+                TxtEstado.Text = L("Rellenando (Procedural)...", "Filling (Procedural)...", "Remplissage (Procédural)...", "Riempimento (Procedurale)...", "Füllung (Prozedural)...");
                 dlg.Close();
-                MostrarTooltip(L("🪣 Modo Guante: Haz clic sobre cualquier panel exterior para pintarlo con la textura procedural.", "🪣 Glove Mode: Click on any exterior panel to paint it with the procedural texture.", "🪣 Gant : Cliquez pour peindre un panneau de carrosserie.", "🪣 Guanto: clicca un pannello per dipingerlo.", "🪣 Handschuh: Klicken Sie auf ein Außenpanel, um es zu bemalen."));
+                TxtEstado.ToolTip = (L("🪣 Modo Guante: Haz clic sobre cualquier panel exterior para pintarlo con la textura procedural.", "🪣 Glove Mode: Click on any exterior panel to paint it with the procedural texture.", "🪣 Gant : Cliquez pour peindre un panneau de carrosserie.", "🪣 Guanto: clicca un pannello per dipingerlo.", "🪣 Handschuh: Klicken Sie auf ein Außenpanel, um es zu bemalen."));
             };
             panel.Children.Add(btnUsarRelleno);
 
@@ -379,10 +380,10 @@ namespace DashboardSimRacing
                     // The scale and angle are cast to int, which truncates. Example: type 2, scale
                     // 12, angle −7.6 gives "PROCEDURAL_2_12_-7".
                     capaSeleccionada.UriPath = $"PROCEDURAL_{cmbTipo.SelectedIndex}_{(int)slEscala.Value}_{(int)slAngulo.Value}";
-                    // Re-selecting the same layer refreshes the selection UI before the paint is
-                    // re-rendered.
+                    // Re-selecting the same layer refreshes the selection UI before its image is
+                    // redrawn.
                     SeleccionarCapa(capaSeleccionada);
-                    RenderizarPintura();
+                    ActualizarVisualCapa(capaSeleccionada);
                     dlg.Close();
                 };
                 panel.Children.Add(btnRellenarCapa);

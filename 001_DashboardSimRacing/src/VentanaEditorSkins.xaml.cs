@@ -46,7 +46,7 @@ namespace DashboardSimRacing
         private int tokenCargaSim = 0;
         private int tokenCargaCoche = 0;
         private int tokenCargaTextura = 0;
-        private SimuladorEditor simuladorActual = SimuladorEditor.IRacing;
+        private SimuladorEditor simuladorActual = SimuladorEditor.iRacing;
         private ConfigEditorSkins configSimuladores = new ConfigEditorSkins();
         private string rutaTexturaBaseActual = "";
         private Color colorSiluetaUV = Colors.Black;
@@ -215,7 +215,7 @@ namespace DashboardSimRacing
         private void SolicitarActualizacion3DEnVivo()
         {
             // Live 3D refresh applies only to iRacing. Other simulators return immediately.
-            if (simuladorActual != SimuladorEditor.IRacing)
+            if (simuladorActual != SimuladorEditor.iRacing)
                 return;
 
             // Returns if the timer has not been created yet or if no 3D view is open.

@@ -85,7 +85,7 @@ namespace DashboardSimRacing
 
                 // Stores the bitmap in ultimoRender before showing it, so the insert button always
                 // sees the same image the user is looking at.
-                ultimoRender = GenerarTextoVinilo(txt, fuente, bold, ital, colorActivo, colorBorde, t, 200);
+                ultimoRender = EditorSkinsBiblioteca.GenerarTextoVinilo(txt, fuente, colorActivo, colorBorde, t, bold, ital);
                 imgPrev.Source = ultimoRender;
             }
 

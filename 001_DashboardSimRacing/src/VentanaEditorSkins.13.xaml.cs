@@ -108,10 +108,11 @@ namespace DashboardSimRacing
         /// </summary>
         private void AbrirSelectorVinilos()
         {
-            // The catalogue and secondary colour are copied to locals when the dialog opens, while
-            // colorActivo is read inside the tab builder as each card is created.
-            List<ViniloBibliotecaItem> catalogo = catalogoVinilos;
-            Color colorSec = colorSecundario;
+            // The catalogue and the secondary colour, which contrasts with the active colour, are
+            // taken when the dialog opens, while colorActivo is read inside the tab builder as each
+            // card is created.
+            List<ViniloBibliotecaItem> catalogo = EditorSkinsBiblioteca.ObtenerCatalogo();
+            Color colorSec = (colorActivo.R + colorActivo.G + colorActivo.B > 400) ? Color.FromRgb(15, 23, 42) : Colors.White;
 
             Window dlg = new Window
             {

@@ -1,9 +1,9 @@
 /*
  * Sets up a livery-painting window around a 2048×2048 paint engine, undo and redo lists, a layer
  * collection, and flags for panning, drawing, selection and layer dragging. The constructors fix
- * the language and paid-feature flag before InitializeComponent runs. Window_Loaded configures
- * selectors, resets the engine, wires mouse, timer and palette events, applies localized texts and
- * binds the layer list. It then waits briefly and brings the window forward.
+ * the language and paid-feature flag before InitializeComponent runs. Window_Loaded, a shorter
+ * twin of VentanaEditorSkins_Loaded that the window does not wire, shows the simulator controls,
+ * resets the engine, builds the palette, applies localized texts and binds the layer list. It then waits briefly and brings the window forward.
  * SolicitarActualizacion3DEnVivo restarts a timer so that a burst of edits triggers a single 3D
  * preview refresh.
  */
@@ -158,26 +158,16 @@ namespace DashboardSimRacing
                 // exception is caught and shown.
                 cargandoUI = true;
 
-                ConfigurarSelectoresUV();
-                ConfigurarResolucionesExportacion();
+                ActualizarControlesSegunSimulador();
+                TxtInfoLienzo.Text = $"{LIENZO_SIZE} × {LIENZO_SIZE} px";
 
-                MostrarVistaSimulador();
-                ActualizarInfoLienzo();
-
-                // The engine is cleared and then Confirmar is called, before the first
-                // ActualizarEditorVisual draws the canvas.
+                // The engine is cleared and then Confirmar is called, before its bitmap is first
+                // shown on the canvas.
                 motorPintura.Limpiar();
                 motorPintura.Confirmar();
-                ActualizarEditorVisual();
-                AsignarEventosRaton();
-                AsignarTimersUX();
-                AsignarEventosPaletaEditor();
-
-                HabilitarPaletaUsuarioPro();
-                AplicarLocalizacionEditorSkins();
-
-                ActualizarTextoFormasPatrocinador();
-                ActualizarInfoBloqueadaPro();
+                ImagenPinturaLibre.Source = motorPintura.Bitmap;
+                ConstruirPaleta72();
+                AplicarTraducciones();
 
                 // Binding the ObservableCollection means later additions and removals in capas
                 // appear in the list without reassigning ItemsSource.

@@ -640,12 +640,7 @@ namespace DashboardSimRacing
             Window dlg = CrearDialogoOscuro(T("BIB_TITULO"), 860, 590);
             var catalogo = EditorSkinsBiblioteca.ObtenerCatalogo();
 
-            // Picks a colour that contrasts with the active colour: a channel sum above 400, for
-            // example 200 + 150 + 100 = 450, gives the dark colour, while 100 + 100 + 100 = 300
-            // gives white.
-            Color colorSec = (colorActivo.R + colorActivo.G + colorActivo.B > 400)
-                ? Color.FromRgb(15, 23, 42)
-                : Colors.White;
+            Color colorSec = ColorContrasteBiblioteca();
 
             // Builds one tab from the items whose Categoria contains the given text; Contains is a
             // substring match, so any category that contains the word is included.
@@ -712,6 +707,18 @@ namespace DashboardSimRacing
 
             dlg.Content = tabs;
             dlg.ShowDialog();
+        }
+
+        /// <summary>
+        /// Picks a colour that contrasts with the active colour: a channel sum above 400, for
+        /// example 200 + 150 + 100 = 450, gives the dark colour, while 100 + 100 + 100 = 300
+        /// gives white.
+        /// </summary>
+        private Color ColorContrasteBiblioteca()
+        {
+            return (colorActivo.R + colorActivo.G + colorActivo.B > 400)
+                ? Color.FromRgb(15, 23, 42)
+                : Colors.White;
         }
 
         /// <summary>

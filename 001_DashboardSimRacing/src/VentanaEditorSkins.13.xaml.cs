@@ -112,7 +112,7 @@ namespace DashboardSimRacing
             // taken when the dialog opens, while colorActivo is read inside the tab builder as each
             // card is created.
             List<ViniloBibliotecaItem> catalogo = EditorSkinsBiblioteca.ObtenerCatalogo();
-            Color colorSec = (colorActivo.R + colorActivo.G + colorActivo.B > 400) ? Color.FromRgb(15, 23, 42) : Colors.White;
+            Color colorSec = ColorContrasteBiblioteca();
 
             Window dlg = new Window
             {

@@ -3,7 +3,8 @@
  * collection, and flags for panning, drawing, selection and layer dragging. The constructors fix
  * the language and paid-feature flag before InitializeComponent runs. Window_Loaded, a shorter
  * twin of VentanaEditorSkins_Loaded that the window does not wire, shows the simulator controls,
- * resets the engine, builds the palette, applies localized texts and binds the layer list. It then waits briefly and brings the window forward.
+ * resets the engine, builds the palette, applies localized texts and binds the layer list. It then
+ * waits briefly and brings the window forward.
  * SolicitarActualizacion3DEnVivo restarts a timer so that a burst of edits triggers a single 3D
  * preview refresh.
  */

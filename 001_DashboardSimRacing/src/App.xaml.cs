@@ -1,3 +1,7 @@
+/*
+ * Application start: App.xaml names this class as the application definition, and OnStartup
+ * opens the dashboard designer, MainWindow.
+ */
 using System.Windows;
 
 namespace DashboardSimRacing

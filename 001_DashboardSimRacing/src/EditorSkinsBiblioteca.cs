@@ -2121,13 +2121,14 @@ namespace DashboardSimRacing
 
     /// <summary>
     /// Vector outlines of the catalogue decals: the item is drawn once and every filled shape,
-    /// stroked line and text run of its drawing is collected into one geometry group.
+    /// stroked line and text run of its drawing is collected into one geometry group. Nonzero
+    /// filling keeps overlapping pieces solid, as the catalogue swatch draws them.
     /// </summary>
     public static class RutasFormasBiblioteca
     {
         public static GeometryGroup ObtenerRuta(string id)
         {
-            var grupo = new GeometryGroup();
+            var grupo = new GeometryGroup { FillRule = FillRule.Nonzero };
             ViniloBibliotecaItem item = EditorSkinsBiblioteca.ObtenerCatalogo().FirstOrDefault(i => i.Id == id);
             if (item?.CrearImagen(Colors.White, Colors.White) != null)
                 Recoger(EditorSkinsBiblioteca.ultimoDibujo, Matrix.Identity, grupo);

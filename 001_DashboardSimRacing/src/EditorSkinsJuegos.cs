@@ -1,3 +1,13 @@
+/*
+ * The livery editor's link to each simulator's folders: the saved game paths, detection and
+ * validation of a game folder, the car and skin lists, export, import and deletion of
+ * liveries, TGA files and the finish colours of the PBR region map.
+ * Folders: AC install\content\cars\id\skins; ACC Documents\Assetto Corsa Competizione\Customs
+ * (Cars\name.json + Liveries\name); iRacing Documents\iRacing\paint\car; AMS2
+ * install\Vehicles\Textures\CustomLiveries\Overrides\car; LMU install\UserData\Liveries\car;
+ * rFactor 2 install\UserData\player\Settings\car; AC Rally Documents\Assetto Corsa
+ * Rally\Liveries\car\name.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,16 +23,6 @@ using System.Xml.Linq;
 
 namespace DashboardSimRacing
 {
-    /// <summary>
-    /// The livery editor's link to each simulator's folders: the saved game paths, detection and
-    /// validation of a game folder, the car and skin lists, export, import and deletion of
-    /// liveries, TGA files and the finish colours of the PBR region map.
-    /// Folders: AC install\content\cars\id\skins; ACC Documents\Assetto Corsa Competizione\Customs
-    /// (Cars\name.json + Liveries\name); iRacing Documents\iRacing\paint\car; AMS2
-    /// install\Vehicles\Textures\CustomLiveries\Overrides\car; LMU install\UserData\Liveries\car;
-    /// rFactor 2 install\UserData\player\Settings\car; AC Rally Documents\Assetto Corsa
-    /// Rally\Liveries\car\name.
-    /// </summary>
     internal static class EditorSkinsJuegos
     {
         public static string IdiomaActual { get; set; } = "es";

@@ -652,11 +652,11 @@ namespace DashboardSimRacing
                     if (visitado[nIdx]) return;
                     visitado[nIdx] = true;
 
-                    // In mask mode a neighbour joins only when its background mask entry is true;
-                    // the mask is indexed as a w × h array.
+                    // In mask mode a neighbour joins only when its background mask entry is false,
+                    // so the fill stays inside the panel; the mask is indexed as a w × h array.
                     if (usarMascara)
                     {
-                        if (fondo[nIdx]) cola.Enqueue(nIdx);
+                        if (!fondo[nIdx]) cola.Enqueue(nIdx);
                         return;
                     }
 

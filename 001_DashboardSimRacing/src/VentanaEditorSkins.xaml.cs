@@ -205,8 +205,9 @@ namespace DashboardSimRacing
 
         private void SolicitarActualizacion3DEnVivo()
         {
-            // Live 3D refresh applies only to iRacing. Other simulators return immediately.
-            if (simuladorActual != SimuladorEditor.iRacing)
+            // Live 3D refresh applies only to Assetto Corsa, the one simulator with a 3D view.
+            // Other simulators return immediately.
+            if (simuladorActual != SimuladorEditor.AssettoCorsa)
                 return;
 
             // Returns if the timer has not been created yet or if no 3D view is open.

@@ -66,6 +66,8 @@ namespace DashboardSimRacing
                     case "CajaMarco": Fab_CM(pos.X - 100, pos.Y - 75, 200, 150, "TITLE", "MarcoBase"); break;
                     // The 150 by 40 text box is likewise shifted by half its width and height.
                     case "TextoFijo": Fab_TXT(pos.X - 75, pos.Y - 20, "TÍTULO", "", 25, 150, 40, System.Windows.Media.Brushes.Gray, TextAlignment.Center); break;
+                    // Arms line mode; the next press on the bare canvas starts the line.
+                    case "LineaDecorativa": modoInt = "PrepararLinea"; break;
                     
                     // The layouts receive no position, so wherever the item is dropped the result
                     // is the same.

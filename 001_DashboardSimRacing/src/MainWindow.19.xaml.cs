@@ -15,9 +15,6 @@ namespace DashboardSimRacing
 {
     public partial class MainWindow : Window
     {
-        // World-coordinate bounds seen so far; the map scales them onto its drawn oval.
-        private double mapaMinX, mapaMaxX, mapaMinY, mapaMaxY;
-
         private void PaletaItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (sender is FrameworkElement fe && fe.Tag is string tag) DragDrop.DoDragDrop(fe, tag, DragDropEffects.Copy);
@@ -46,7 +43,7 @@ namespace DashboardSimRacing
         {
             if (!(fe is Viewbox vb && vb.Child is UniformGrid ug && ug.Children.Count == 4)) return;
             string[] ruedas = { "FL", "FR", "RL", "RR" };
-            double[] temps = { sTireFL, sTireFR, sTireRL, sTireRR };
+            double[] temps = { sTempFL, sTempFR, sTempRL, sTempRR };
             for (int i = 0; i < 4; i++)
             {
                 if (ug.Children[i] is Border b && b.Child is TextBlock tb)
@@ -65,13 +62,13 @@ namespace DashboardSimRacing
         private void ActualizarMapaPista(FrameworkElement fe)
         {
             if (!(fe is Viewbox vb && vb.Child is Grid g && g.Children.Count > 2 && g.Children[2] is Canvas c && c.Children.Count > 0)) return;
-            mapaMinX = Math.Min(mapaMinX, sMiX); mapaMaxX = Math.Max(mapaMaxX, sMiX);
-            mapaMinY = Math.Min(mapaMinY, sMiY); mapaMaxY = Math.Max(mapaMaxY, sMiY);
+            gpsMinX = Math.Min(gpsMinX, sMiX); gpsMaxX = Math.Max(gpsMaxX, sMiX);
+            gpsMinY = Math.Min(gpsMinY, sMiY); gpsMaxY = Math.Max(gpsMaxY, sMiY);
 
             void Colocar(UIElement punto, double wx, double wy, double radio)
             {
-                Canvas.SetLeft(punto, 40 + 220 * (wx - mapaMinX) / Math.Max(1, mapaMaxX - mapaMinX) - radio);
-                Canvas.SetTop(punto, 20 + 110 * (wy - mapaMinY) / Math.Max(1, mapaMaxY - mapaMinY) - radio);
+                Canvas.SetLeft(punto, 40 + 220 * (wx - gpsMinX) / Math.Max(1, gpsMaxX - gpsMinX) - radio);
+                Canvas.SetTop(punto, 20 + 110 * (wy - gpsMinY) / Math.Max(1, gpsMaxY - gpsMinY) - radio);
             }
 
             Colocar(c.Children[0], sMiX, sMiY, 8);

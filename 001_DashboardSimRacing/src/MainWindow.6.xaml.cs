@@ -514,7 +514,8 @@ namespace DashboardSimRacing
         { 
             // Arrow keys move the region by 5 pixels, or by 20 with either Shift held. Plus and
             // minus, from the main row or the keypad, zoom by the same amounts as the wheel. Any
-            // other key leaves areaCaptura unchanged.
+            // other key leaves areaCaptura unchanged. Like the wheel, only while the camera is active.
+            if (!camaraActiva) return; 
             int pasoMovimiento = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)) ? 20 : 5; 
             
             int changeWZoom = 40; 

@@ -116,14 +116,14 @@ namespace DashboardSimRacing
             if (t == "TPFR" || t.Contains("PRESSUREFRONTRIGHT")) return sPsiFR.ToString("0.0");
             if (t == "TPRL" || t.Contains("PRESSUREREARLEFT")) return sPsiRL.ToString("0.0");
             if (t == "TPRR" || t.Contains("PRESSUREREARRIGHT")) return sPsiRR.ToString("0.0");
-            if (t == "TFL" || t == "TFLV" || t.Contains("TEMPERATUREFRONTLEFT") || t.Contains("TYRETEMPFRONTLEFT")) return Math.Round(sTireFL) + "°";
-            if (t == "TFR" || t == "TFRV" || t.Contains("TEMPERATUREFRONTRIGHT") || t.Contains("TYRETEMPFRONTRIGHT")) return Math.Round(sTireFR) + "°";
-            if (t == "TRL" || t == "TRLV" || t.Contains("TEMPERATUREREARLEFT") || t.Contains("TYRETEMPREARLEFT")) return Math.Round(sTireRL) + "°";
-            if (t == "TRR" || t == "TRRV" || t.Contains("TEMPERATUREREARRIGHT") || t.Contains("TYRETEMPREARRIGHT")) return Math.Round(sTireRR) + "°";
             if (t == "BFL" || t.Contains("BRAKETEMPERATUREFRONTLEFT") || t.Contains("BRAKETEMPFRONTLEFT")) return Math.Round(sBrakeFL) + "°";
             if (t == "BFR" || t.Contains("BRAKETEMPERATUREFRONTRIGHT") || t.Contains("BRAKETEMPFRONTRIGHT")) return Math.Round(sBrakeFR) + "°";
             if (t == "BRL" || t.Contains("BRAKETEMPERATUREREARLEFT") || t.Contains("BRAKETEMPREARLEFT")) return Math.Round(sBrakeRL) + "°";
             if (t == "BRR" || t.Contains("BRAKETEMPERATUREREARRIGHT") || t.Contains("BRAKETEMPREARRIGHT")) return Math.Round(sBrakeRR) + "°";
+            if (t == "TFL" || t == "TFLV" || t.Contains("TEMPERATUREFRONTLEFT") || t.Contains("TYRETEMPFRONTLEFT")) return Math.Round(sTireFL) + "°";
+            if (t == "TFR" || t == "TFRV" || t.Contains("TEMPERATUREFRONTRIGHT") || t.Contains("TYRETEMPFRONTRIGHT")) return Math.Round(sTireFR) + "°";
+            if (t == "TRL" || t == "TRLV" || t.Contains("TEMPERATUREREARLEFT") || t.Contains("TYRETEMPREARLEFT")) return Math.Round(sTireRL) + "°";
+            if (t == "TRR" || t == "TRRV" || t.Contains("TEMPERATUREREARRIGHT") || t.Contains("TYRETEMPREARRIGHT")) return Math.Round(sTireRR) + "°";
             // Wear is rounded to a whole number and a percent sign is added, so 87.6 gives "88%".
             if (t.Contains("WEARFRONTLEFT")) return Math.Round(sWearFL) + "%";
             if (t.Contains("WEARFRONTRIGHT")) return Math.Round(sWearFR) + "%";
@@ -241,7 +241,7 @@ namespace DashboardSimRacing
                 // Below 5 lights the lamp, so 4.2 lights it and 5.0 leaves it ghosted.
                 estaEncendido = sFuel < 5;
             }
-            else if (tag.Contains("Aceite"))
+            else if (tag.Contains("OilPressureWarning") || tag.Contains("Aceite"))
             {
                 coincide = true;
                 estaEncendido = sOilT > 120;
@@ -258,7 +258,7 @@ namespace DashboardSimRacing
                 // Only the front pressures are checked. Either one below 24 lights the lamp.
                 estaEncendido = sPsiFL < 24 || sPsiFR < 24;
             }
-            else if (tag.Contains("Bateria"))
+            else if (tag.Contains("BatteryWarning") || tag.Contains("Bateria"))
             {
                 coincide = true;
                 // Lit only when ignition is off and speed is exactly zero.

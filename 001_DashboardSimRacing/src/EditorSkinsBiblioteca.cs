@@ -1490,12 +1490,12 @@ namespace DashboardSimRacing
                 {
                     if (rotar90)
                     {
-                        anchoPx = Math.Clamp(anchoMetros * z.PxPerMeter, 45, z.TotalAltoUV * 0.62);
+                        anchoPx = Math.Clamp(anchoMetros * z.PxPerMeter, 45, Math.Max(45, z.TotalAltoUV * 0.62));
                         altoPx = z.TotalAnchoUV * fracLargo;
                     }
                     else
                     {
-                        anchoPx = Math.Clamp(anchoMetros * z.PxPerMeter, 45, z.TotalAnchoUV * 0.68);
+                        anchoPx = Math.Clamp(anchoMetros * z.PxPerMeter, 45, Math.Max(45, z.TotalAnchoUV * 0.68));
                         altoPx = z.TotalAltoUV * fracLargo;
                     }
                 }
@@ -1505,7 +1505,7 @@ namespace DashboardSimRacing
                     // capped between 50 px and 68 % of the zone height; if the aspect ratio
                     // exceeds that cap, the width shrinks to match.
                     double largo = z.TotalAnchoUV * fracLargo;
-                    double altoMax = Math.Clamp(anchoMetros * z.PxPerMeter, 50, z.TotalAltoUV * 0.68);
+                    double altoMax = Math.Clamp(anchoMetros * z.PxPerMeter, 50, Math.Max(50, z.TotalAltoUV * 0.68));
                     double ratio = (double)bmp.PixelHeight / Math.Max(1, bmp.PixelWidth);
                     anchoPx = largo;
                     altoPx = anchoPx * ratio;

@@ -145,9 +145,9 @@ namespace DashboardSimRacing
                     {
                         string matName = LeerTextoKN5(br); string shader = LeerTextoKN5(br);
                         byte useAlpha = br.ReadByte(); byte flags = br.ReadByte();
-                        // The version-6 extra field is skipped. Each shader property that follows
-                        // is then skipped as a name plus a fixed 40-byte payload.
-                        if (version >= 6) br.ReadInt32();
+                        // From version 5 onward the depth-mode field is skipped. Each shader
+                        // property that follows is then skipped as a name plus a fixed 40-byte payload.
+                        if (version >= 5) br.ReadInt32();
                         { int numProps = br.ReadInt32(); for (int p = 0; p < numProps; p++) { LeerTextoKN5(br); ms.Position += 40; } }
                         // Each sampler entry is a slot name, a 32-bit value that is ignored, and a
                         // texture name.

@@ -2534,7 +2534,7 @@ public static string ObtenerCarpetaInicialParaAbrir(SimuladorEditor sim, string 
                     int totalFondo = 0, soloArrastrado = 0;
                     for (int i = 0; i < total; i++)
                     {
-                        if (!mascara[i]) { totalFondo++; if (!exteriorCoche[i]) soloArrastrado++; }
+                        if (!mascara[i]) { totalFondo++; if (exteriorCoche[i]) soloArrastrado++; }
                     }
                     if (totalFondo > 0 && soloArrastrado >= totalFondo * 0.20)
                     {

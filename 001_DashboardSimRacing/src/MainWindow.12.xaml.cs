@@ -228,10 +228,12 @@ namespace DashboardSimRacing {
                     // The image starts at 150x150 regardless of the picture's own size, and its
                     // Tag is ImgImp.
                     var img = new Image() { Source = bmp, Width = 150, Height = 150, Tag = "ImgImp" };
-                    // If the URI or decoding throws, the catch swallows it and no element is
+                    // If the URI or decoding throws, the catch reports it and no element is
                     // added.
                     AddEl(img, x, y);
-                } catch { }
+                } catch (Exception ex) {
+                    MessageBox.Show("No se pudo cargar la imagen: " + ex.Message, "Importar Imagen", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 

@@ -169,8 +169,16 @@ private void BtnGuardarCamara_Click(object sender, RoutedEventArgs e)
         return; 
     }
     
-    string rutaArchivo = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"retrovisor_{juegoEscrito}.txt");
-    File.WriteAllText(rutaArchivo, $"{areaCaptura.X},{areaCaptura.Y},{areaCaptura.Width},{areaCaptura.Height}");
+    try
+    {
+        string rutaArchivo = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"retrovisor_{juegoEscrito}.txt");
+        File.WriteAllText(rutaArchivo, $"{areaCaptura.X},{areaCaptura.Y},{areaCaptura.Width},{areaCaptura.Height}");
+    }
+    catch (Exception ex)
+    {
+        MessageBox.Show("Error: " + ex.Message, "Gestor de Cámaras", MessageBoxButton.OK, MessageBoxImage.Error);
+        return;
+    }
 
     MessageBox.Show($"¡Retrovisor para {juegoEscrito} guardado y blindado!", "Gestor de Cámaras"); 
     CargarListaPerfilesCamara();

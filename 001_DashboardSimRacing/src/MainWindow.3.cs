@@ -188,6 +188,7 @@ namespace DashboardSimRacing {
             Fab_CM(270, 380, 260, 90, "SESSION TIME", "ST", null, 8); Fab_TXT(270, 400, "01:04:32", "STV", 45, 260, 70, Brushes.Yellow, TextAlignment.Center);
             Fab_CM(540, 380, 70, 90, "ERS", "ErsM", null, 8); Fab_TXT(540, 400, "3", "ErsMV", 50, 70, 70, blanco, TextAlignment.Center);
             Fab_CM(620, 380, 170, 90, "VSC", "VSC", null, 8); Fab_TXT(620, 400, "VSC", "VSCV", 50, 170, 70, Brushes.Yellow, TextAlignment.Center);
+            elementoSeleccionadoActual = null; MarcoSeleccion.Visibility = Visibility.Collapsed;
         }
     }
 }

@@ -534,13 +534,13 @@ namespace DashboardSimRacing
                     // Reads the state of device id_joystick, which is 1, before deciding whether
                     // to acquire it.
                     VjdStat status = joystick.GetVJDStatus(id_joystick);
-                    // The || short-circuits, so AcquireVJD is called only when the status is not
-                    // VJD_STAT_OWN and is VJD_STAT_FREE. Traced: OWN writes the message without
-                    // trying to acquire. FREE with AcquireVJD returning true gives !true, which is
-                    // false, so the test fails and control reaches the else branch. FREE with
-                    // AcquireVJD returning false writes the message. Any other status also makes
-                    // the test false and reaches the else branch.
-                    if (status == VjdStat.VJD_STAT_OWN || (status == VjdStat.VJD_STAT_FREE && !joystick.AcquireVJD(id_joystick))) {
+                    // The && and || short-circuit, so AcquireVJD is called only when the status is
+                    // not VJD_STAT_OWN and is VJD_STAT_FREE. Traced: OWN makes the test false and
+                    // reaches the else branch without trying to acquire. FREE with AcquireVJD
+                    // returning true makes the test false and reaches the else branch. FREE with
+                    // AcquireVJD returning false writes the message. Any other status, such as
+                    // busy or missing, also writes the message.
+                    if (status != VjdStat.VJD_STAT_OWN && (status != VjdStat.VJD_STAT_FREE || !joystick.AcquireVJD(id_joystick))) {
                         // Only a console line is written on this path; no dialog appears and
                         // vJoyIniciado is left unset. The else branch that follows sets
                         // vJoyIniciado and calls ResetVJD, which returns the device's axes and

@@ -472,7 +472,7 @@ namespace DashboardSimRacing
         /// </summary>
         private void InputDimensiones_TextChanged(object s, TextChangedEventArgs e)
         {
-            if (argInspector || elementoSeleccionadoActual == null || elementoSeleccionadoActual is Line) return;
+            if (argInspector || actSliders || elementoSeleccionadoActual == null || elementoSeleccionadoActual is Line) return;
             try
             {
                 if (s == InputAncho && double.TryParse(InputAncho.Text, out double w)) elementoSeleccionadoActual.Width = w;

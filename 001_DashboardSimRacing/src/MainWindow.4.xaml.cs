@@ -94,9 +94,9 @@ namespace DashboardSimRacing
         // Manejo de teclado global y salida del modo carrera con tecla ENTER
         private void Window_KeyDown(object s, KeyEventArgs e)
         {
-            // Space forwards to the delete handler with null sender and arguments, so that handler
-            // runs without any menu item being involved.
-            if (e.Key == Key.Space)
+            // Space outside a text box forwards to the delete handler with null sender and
+            // arguments, so that handler runs without any menu item being involved.
+            if (e.Key == Key.Space && !(e.OriginalSource is TextBoxBase))
             {
                 MenuContextualEliminar_Click(null, null);
             }

@@ -455,7 +455,7 @@ namespace DashboardSimRacing
                     return;
                 }
             }
-            else if (targetFe is Grid gGrid && gGrid.Children.Count > 1 && gGrid.Children[1] is Canvas c && c.Children.Count > 0)
+            if (targetFe is Grid gGrid && gGrid.Children.Count > 1 && gGrid.Children[1] is Canvas c && c.Children.Count > 0)
             {
                 // Each StackPanel inside the Canvas is filled left to right with the same
                 // fraction.

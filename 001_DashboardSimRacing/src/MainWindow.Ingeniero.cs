@@ -133,9 +133,9 @@ namespace DashboardSimRacing
                         }
 
                         string textoIngeniero = respuesta.Substring(inicio, fin - inicio);
-                        // Escaped newlines become spaces, escaped quotes are restored and escaped
+                        // Escaped newlines become spaces, escaped quotes are restored and
                         // asterisks are removed before the text is spoken.
-                        textoIngeniero = textoIngeniero.Replace("\\n", " ").Replace("\\\"", "\"").Replace("\\*", "");
+                        textoIngeniero = textoIngeniero.Replace("\\n", " ").Replace("\\\"", "\"").Replace("*", "");
 
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {

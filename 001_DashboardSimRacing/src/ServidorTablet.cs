@@ -35,7 +35,7 @@ namespace DashboardSimRacing
                 activo = true;
                 Task.Run(() => EscucharClientes());
             }
-            catch (Exception ex) { Console.WriteLine("Error al iniciar servidor: " + ex.Message); }
+            catch (Exception ex) { Console.WriteLine("Error al iniciar servidor: " + ex.Message); throw; }
         }
 
         public void Detener()
@@ -196,7 +196,7 @@ namespace DashboardSimRacing
                     respuesta.OutputStream.Close();
                 }
             }
-            catch { }
+            catch { respuesta.Abort(); }
         }
 
         private void ProcesarToqueDelUsuario(double xRelativo, double yRelativo)

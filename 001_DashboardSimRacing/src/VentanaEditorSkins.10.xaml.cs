@@ -846,8 +846,8 @@ namespace DashboardSimRacing
                     AplicarColorSiluetaBase((Color)ColorConverter.ConvertFromString(proyecto.ColorSiluetaHex));
                 }
 
-                // The tint is applied only when its saved opacity is above zero.
-                if (!string.IsNullOrWhiteSpace(proyecto.TinteHex) && proyecto.TinteOpacidad > 0)
+                // The saved tint is applied even at zero opacity, so a previous tint does not remain.
+                if (!string.IsNullOrWhiteSpace(proyecto.TinteHex))
                 {
                     AplicarTinteCarroceria((Color)ColorConverter.ConvertFromString(proyecto.TinteHex), proyecto.TinteOpacidad);
                 }

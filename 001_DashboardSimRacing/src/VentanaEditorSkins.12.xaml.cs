@@ -62,7 +62,7 @@ namespace DashboardSimRacing
                 // The file is overwritten whole each time.
                 File.WriteAllText(RutaArchivoAdn, JsonSerializer.Serialize(perfiles, new JsonSerializerOptions { WriteIndented = true }));
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "FENSAVEX Studio Pro", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
     }
 }

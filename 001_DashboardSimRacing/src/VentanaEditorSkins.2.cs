@@ -176,10 +176,10 @@ namespace DashboardSimRacing
                         capaPilotoSel.Imagen = EditorSkinsBiblioteca.GenerarTextoVinilo(piloto.nombre.ToUpperInvariant(), "Impact", colorActivoPiloto, colorTxtPiloto, 4, true, true);
                     }
                     // The tint is applied to the captured original, not the previous pass's
-                    // result, and only for drivers who gave a colour.
-                    if (capaAccentoSel != null && imgAccentoOriginal != null && piloto.color.HasValue)
+                    // result; a driver who gave no colour gets the original back.
+                    if (capaAccentoSel != null && imgAccentoOriginal != null)
                     {
-                        capaAccentoSel.Imagen = ProcesadorVinilos.TenirSilueta(imgAccentoOriginal, piloto.color.Value);
+                        capaAccentoSel.Imagen = piloto.color.HasValue ? ProcesadorVinilos.TenirSilueta(imgAccentoOriginal, piloto.color.Value) : imgAccentoOriginal;
                     }
 
                     // 2) Render final y exportación al simulador activo.

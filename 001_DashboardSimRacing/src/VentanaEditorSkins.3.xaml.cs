@@ -159,7 +159,7 @@ namespace DashboardSimRacing
                         string destinoFull = Path.GetFullPath(res.RutaDestinoPrincipal).TrimEnd('\\', '/');
                         SkinGuiaItem f = items.FirstOrDefault(x => 
                             (!string.IsNullOrWhiteSpace(x.RutaCarpetaSkin) && Path.GetFullPath(x.RutaCarpetaSkin).TrimEnd('\\', '/').Equals(destinoFull, StringComparison.OrdinalIgnoreCase)) || 
-                            (!string.IsNullOrWhiteSpace(x.RutaArchivoDirecto) && Path.GetFullPath(x.RutaArchivoDirecto).StartsWith(destinoFull, StringComparison.OrdinalIgnoreCase))
+                            (!string.IsNullOrWhiteSpace(x.RutaArchivoDirecto) && Path.GetFullPath(x.RutaArchivoDirecto).StartsWith(destinoFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         );
                         // The first matching item wins. With no match, the selection stays as the
                         // reload left it.

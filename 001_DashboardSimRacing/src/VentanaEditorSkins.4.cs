@@ -303,6 +303,7 @@ namespace DashboardSimRacing
                 }
                 catch (Exception ex)
                 {
+                    this.ventana.ReconstruirVisualesCapas();
                     this.txtEstadoGen.Text = "⚠ " + ex.Message;
                 }
                 finally

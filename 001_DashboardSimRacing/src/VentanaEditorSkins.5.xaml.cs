@@ -426,6 +426,7 @@ namespace DashboardSimRacing
             TxtEstado.Text = L("Cargando plantilla '" + nombreCargando + "'...", "Loading template '" + nombreCargando + "'...", "Chargement de '" + nombreCargando + "'...", "Caricamento di '" + nombreCargando + "'...", "Lade Vorlage '" + nombreCargando + "'...");
             try
             {
+                ++tokenCargaTextura;
                 var plantilla = await Task.Run(() => CargarPlantillaConCapasDesdeRuta(dlg.FileName, false));
                 BitmapSource img = plantilla?.ImagenBase;
                 // A file that yields no base image leaves the canvas and the current work

@@ -204,6 +204,7 @@ namespace DashboardSimRacing
             if (cargandoUI || actualizandoPropsCapa || capaSeleccionada == null || ComboAcabadoCapa == null || ComboAcabadoCapa.SelectedIndex < 0) return;
             GuardarEstadoUndo();
             capaSeleccionada.Acabado = (AcabadoCapaPBR)ComboAcabadoCapa.SelectedIndex;
+            SolicitarActualizacion3DEnVivo();
         }
 
         /// <summary>
@@ -432,6 +433,7 @@ namespace DashboardSimRacing
             // refreshes the layer and 3D view, and closes the modal dialog by setting
             // DialogResult.
             btnBorde.Click += (_, _) => {
+                GuardarEstadoUndo();
                 BitmapSource surbrillant = GenerarLogoConContorno(capaSeleccionada.Imagen, colorContraste);
                 capaSeleccionada.Imagen = surbrillant;
                 ActualizarVisualCapa(capaSeleccionada);
@@ -453,6 +455,7 @@ namespace DashboardSimRacing
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             btnPastilla.Click += (_, _) => {
+                GuardarEstadoUndo();
                 // Uses the same colour rule as `colorContraste` above: a white badge for dark
                 // logos, a navy one for light logos.
                 Color colorBase = esLogoOscuro ? Colors.White : Color.FromRgb(15, 23, 42);
@@ -478,6 +481,7 @@ namespace DashboardSimRacing
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             btnInvertir.Click += (_, _) => {
+                GuardarEstadoUndo();
                 // Same colour rule again: dark logos become white and light logos become navy, as
                 // a flat silhouette.
                 Color target = esLogoOscuro ? Colors.White : Color.FromRgb(15, 23, 42);

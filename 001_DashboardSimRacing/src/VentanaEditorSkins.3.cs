@@ -246,7 +246,7 @@ public partial class VentanaEditorSkins : Window
     }
 
     // Captured state of the flood fill that LeerColorPixel and EncolarVecinoRelleno share.
-    private struct fq
+    private struct EstadoRelleno
     {
         public byte[] pintura;
         public bool[] visitado, fondo;
@@ -256,7 +256,7 @@ public partial class VentanaEditorSkins : Window
     }
 
     // Captured state of the stripe painters: the area and the drawing context.
-    private struct fv
+    private struct AreaFranjas
     {
         public System.Windows.Rect r;
         public DrawingContext dc;
@@ -268,21 +268,21 @@ public partial class VentanaEditorSkins : Window
     /// when it is long enough, and failing both the colour is 248 grey. Only the base texture is
     /// length-checked here; the paint index relies on the caller's bounds test.
     /// </summary>
-    private void LeerColorPixel(int idxPx, out byte r, out byte g, out byte b, ref fq a)
+    private void LeerColorPixel(int idxPx, out byte r, out byte g, out byte b, ref EstadoRelleno relleno)
     {
-        int num = idxPx * 4;
-        if (a.pintura[num + 3] > 128)
+        int idxByte = idxPx * 4;
+        if (relleno.pintura[idxByte + 3] > 128)
         {
-            b = a.pintura[num];
-            g = a.pintura[num + 1];
-            r = a.pintura[num + 2];
+            b = relleno.pintura[idxByte];
+            g = relleno.pintura[idxByte + 1];
+            r = relleno.pintura[idxByte + 2];
             return;
         }
-        if (baseTexturaBytes != null && num + 2 < baseTexturaBytes.Length)
+        if (baseTexturaBytes != null && idxByte + 2 < baseTexturaBytes.Length)
         {
-            b = baseTexturaBytes[num];
-            g = baseTexturaBytes[num + 1];
-            r = baseTexturaBytes[num + 2];
+            b = baseTexturaBytes[idxByte];
+            g = baseTexturaBytes[idxByte + 1];
+            r = baseTexturaBytes[idxByte + 2];
             return;
         }
         // Near-white fallback used when nothing is painted and no base texture covers this pixel.
@@ -295,30 +295,30 @@ public partial class VentanaEditorSkins : Window
     /// to the target is within tolMax. For example, target (200,0,0) against pixel (190,5,3) gives
     /// 10+5+3 = 18, which is accepted when tolMax is 20.
     /// </summary>
-    private void EncolarVecinoRelleno(int nx, int ny, ref fq a)
+    private void EncolarVecinoRelleno(int nx, int ny, ref EstadoRelleno relleno)
     {
-        if (nx < 0 || nx >= a.w || ny < 0 || ny >= a.h)
+        if (nx < 0 || nx >= relleno.w || ny < 0 || ny >= relleno.h)
         {
             return;
         }
         // Row-major index: x=3, y=2 on a 100-wide image is 203.
-        int num = ny * a.w + nx;
-        if (a.visitado[num])
+        int idx = ny * relleno.w + nx;
+        if (relleno.visitado[idx])
         {
             return;
         }
         // With the mask enabled, background-flagged pixels act as walls the fill cannot cross.
-        if (a.usarMascara && a.fondo[num])
+        if (relleno.usarMascara && relleno.fondo[idx])
         {
             return;
         }
-        LeerColorPixel(num, out var r, out var g, out var b, ref a);
-        if (Math.Abs(r - a.tr) + Math.Abs(g - a.tg) + Math.Abs(b - a.tb) <= a.tolMax)
+        LeerColorPixel(idx, out var r, out var g, out var b, ref relleno);
+        if (Math.Abs(r - relleno.tr) + Math.Abs(g - relleno.tg) + Math.Abs(b - relleno.tb) <= relleno.tolMax)
         {
             // Marking at enqueue time means each pixel enters the queue once. Rejected pixels stay
             // unmarked and can be tested again from another neighbour.
-            a.visitado[num] = true;
-            a.cola.Enqueue(num);
+            relleno.visitado[idx] = true;
+            relleno.cola.Enqueue(idx);
         }
     }
 
@@ -327,23 +327,23 @@ public partial class VentanaEditorSkins : Window
     /// but drawn 33.83, so later bands overlap earlier ones and no anti-aliased gap shows between
     /// them. An empty array draws nothing because the loop never runs.
     /// </summary>
-    private static void DibujarFranjasHorizontales(string[] hexes, ref fv a)
+    private static void DibujarFranjasHorizontales(string[] hexes, ref AreaFranjas franjas)
     {
-        double num = a.r.Height / hexes.Length;
+        double banda = franjas.r.Height / hexes.Length;
         for (int i = 0; i < hexes.Length; i++)
         {
-            a.dc.DrawRectangle(BrushHex(hexes[i]), null, new System.Windows.Rect(a.r.X, a.r.Y + i * num, a.r.Width, num + 0.5));
+            franjas.dc.DrawRectangle(BrushHex(hexes[i]), null, new System.Windows.Rect(franjas.r.X, franjas.r.Y + i * banda, franjas.r.Width, banda + 0.5));
         }
     }
 
-    private static void DibujarFranjasVerticales(string[] hexes, ref fv a)
+    private static void DibujarFranjasVerticales(string[] hexes, ref AreaFranjas franjas)
     {
         // Same split as the horizontal version, across the width: 3 colours in 90 px give 30 px
         // bands drawn 30.5 wide.
-        double num = a.r.Width / hexes.Length;
+        double banda = franjas.r.Width / hexes.Length;
         for (int i = 0; i < hexes.Length; i++)
         {
-            a.dc.DrawRectangle(BrushHex(hexes[i]), null, new System.Windows.Rect(a.r.X + i * num, a.r.Y, num + 0.5, a.r.Height));
+            franjas.dc.DrawRectangle(BrushHex(hexes[i]), null, new System.Windows.Rect(franjas.r.X + i * banda, franjas.r.Y, banda + 0.5, franjas.r.Height));
         }
     }
 

@@ -29,7 +29,7 @@ namespace DashboardSimRacing
             /// design index and checked logos as a team profile. A name that matches an existing
             /// profile, ignoring case, replaces that entry in place; any other name is appended.
             /// </summary>
-            internal void agk(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnGuardarAdn_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 System.Windows.Window dlgNom = this.ventana.CrearDialogoOscuro(this.ventana.L("Guardar ADN de Equipo", "Save Team DNA", "Sauver ADN d'Équipe", "Salva DNA Team", "Team-DNA speichern"), 380d, 175d);
                 System.Windows.Controls.StackPanel panel = new System.Windows.Controls.StackPanel
@@ -93,7 +93,7 @@ namespace DashboardSimRacing
             /// Deletes the profile selected in cmbAdn, persists the shortened list and calls RecargarComboAdn
             /// with null.
             /// </summary>
-            internal void agl(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnBorrarAdn_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 if (this.cmbAdn.SelectedIndex <= 0) return;
                 int idx = this.cmbAdn.SelectedIndex - 1;
@@ -113,7 +113,7 @@ namespace DashboardSimRacing
             /// generated. Because the method is async void, every failure is caught here and shown
             /// in txtEstadoGen rather than propagated.
             /// </summary>
-            internal async void agm(object s, System.Windows.RoutedEventArgs ev)
+            internal async void BtnCrear_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 // The button stays disabled across the await, so a second click cannot start an
                 // overlapping generation.
@@ -320,14 +320,14 @@ namespace DashboardSimRacing
         /// Pairs a colour swatch with a getter and setter for one colour value, so one palette
         /// handler can serve several colours.
         /// </summary>
-        private sealed class fl
+        private sealed class ContextoBotonColor
         {
             public System.Windows.Controls.Border swatch;
             public System.Func<System.Windows.Media.Color> getCol;
             public string texto;
             public System.Action<System.Windows.Media.Color> setCol;
-            public VentanaEditorSkins.ContextoGeneradorDiseno agn;
-            internal void ago()
+            public VentanaEditorSkins.ContextoGeneradorDiseno generador;
+            internal void ActualizarMuestra()
             {
                 this.swatch.Background = new SolidColorBrush(this.getCol());
             }
@@ -335,9 +335,9 @@ namespace DashboardSimRacing
             /// A null result from the palette means nothing was picked, and both the stored colour
             /// and the swatch stay unchanged.
             /// </summary>
-            internal void agp(object s, System.Windows.RoutedEventArgs ev)
+            internal void Boton_Click(object s, System.Windows.RoutedEventArgs ev)
             {
-                System.Nullable<System.Windows.Media.Color> elegido = this.agn.ventana.AbrirPaletaColoresGrande(this.texto, this.getCol());
+                System.Nullable<System.Windows.Media.Color> elegido = this.generador.ventana.AbrirPaletaColoresGrande(this.texto, this.getCol());
                 if (elegido.HasValue)
                 {
                     this.setCol(elegido.Value);
@@ -349,10 +349,10 @@ namespace DashboardSimRacing
         /// <summary>
         /// Case-insensitive name predicate for finding a profile by seleccionarNombre.
         /// </summary>
-        private sealed class fm
+        private sealed class ContextoBuscarPerfil
         {
             public string seleccionarNombre;
-            internal bool agq(VentanaEditorSkins.PerfilAdnEquipo p)
+            internal bool CoincideNombre(VentanaEditorSkins.PerfilAdnEquipo p)
             {
                 return p.Nombre.Equals(this.seleccionarNombre, StringComparison.OrdinalIgnoreCase);
             }
@@ -361,16 +361,16 @@ namespace DashboardSimRacing
         /// <summary>
         /// Closes dlgNom with a true result, and matches profiles by nombre ignoring case.
         /// </summary>
-        private sealed class fn
+        private sealed class ContextoDialogoNombre
         {
             public System.Windows.Window dlgNom;
             public string nombre;
-            internal void agr(object s2, System.Windows.RoutedEventArgs ev2)
+            internal void BtnOk_Click(object s2, System.Windows.RoutedEventArgs ev2)
             {
                 this.dlgNom.DialogResult = true;
                 this.dlgNom.Close();
             }
-            internal bool ags(VentanaEditorSkins.PerfilAdnEquipo p)
+            internal bool CoincideNombre(VentanaEditorSkins.PerfilAdnEquipo p)
             {
                 return p.Nombre.Equals(this.nombre, StringComparison.OrdinalIgnoreCase);
             }
@@ -381,7 +381,7 @@ namespace DashboardSimRacing
         /// thread. The livery is null when soloLiso is set, and the wear layer is null at zero
         /// hours.
         /// </summary>
-        private sealed class fo
+        private sealed class ContextoTrabajoGeneracion
         {
             public EditorSkinsKN5.MapaZonasCoche cacheLocal;
             public PiezaPintableKN5 piezaLocal;
@@ -393,7 +393,7 @@ namespace DashboardSimRacing
             public int variante;
             public int horasDesgaste;
             public int intentoActual;
-            internal (EditorSkinsKN5.MapaZonasCoche mapa, System.Windows.Media.Imaging.BitmapSource libreaData, System.Windows.Media.Imaging.BitmapSource desgasteData) agt()
+            internal (EditorSkinsKN5.MapaZonasCoche mapa, System.Windows.Media.Imaging.BitmapSource libreaData, System.Windows.Media.Imaging.BitmapSource desgasteData) Generar()
             {
                 var m = this.cacheLocal ?? EditorSkinsKN5.AnalizarZonasCoche3D(this.piezaLocal, LIENZO_SIZE);
 
@@ -411,12 +411,12 @@ namespace DashboardSimRacing
         /// Drives the procedural texture dialog: a live preview plus three ways to apply the
         /// pattern, all using the same rounded scale and angle.
         /// </summary>
-        private sealed class fp
+        private sealed class ContextoTexturaProcedural
         {
             public System.Windows.Controls.Slider slEscala;
             public System.Windows.Controls.Slider slAngulo;
             public System.Windows.Controls.TextBlock lblEscala;
-            public VentanaEditorSkins agu;
+            public VentanaEditorSkins ventana;
             public System.Windows.Controls.TextBlock lblAngulo;
             public System.Windows.Controls.Image imgPrev;
             public System.Windows.Controls.ComboBox cmbTipo;
@@ -426,40 +426,40 @@ namespace DashboardSimRacing
             /// Redraws the 360x150 preview and both labels. The scale is rounded to whole pixels
             /// and the angle to whole degrees, so 12.6 shows as 13 px.
             /// </summary>
-            internal void agv()
+            internal void ActualizarVistaPrevia()
             {
                 int escala = (int)Math.Round(this.slEscala.Value);
                 double ang = Math.Round(this.slAngulo.Value);
-                this.lblEscala.Text = $"{this.agu.L("Escala de trama", "Pattern scale", "Échelle", "Scala", "Skalierung")}: {escala} px";
-                this.lblAngulo.Text = $"{this.agu.L("Ángulo", "Angle", "Angle", "Angolo", "Winkel")}: {ang}°";
-                this.imgPrev.Source = VentanaEditorSkins.GenerarTexturaProcedural(this.cmbTipo.SelectedIndex, 360, 150, escala, ang, this.agu.colorActivo);
+                this.lblEscala.Text = $"{this.ventana.L("Escala de trama", "Pattern scale", "Échelle", "Scala", "Skalierung")}: {escala} px";
+                this.lblAngulo.Text = $"{this.ventana.L("Ángulo", "Angle", "Angle", "Angolo", "Winkel")}: {ang}°";
+                this.imgPrev.Source = VentanaEditorSkins.GenerarTexturaProcedural(this.cmbTipo.SelectedIndex, 360, 150, escala, ang, this.ventana.colorActivo);
             }
-            internal void agw(object s, System.Windows.Controls.SelectionChangedEventArgs ev)
+            internal void CmbTipo_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs ev)
             {
-                this.agv();
+                this.ActualizarVistaPrevia();
             }
-            internal void agx(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
+            internal void SlEscala_ValueChanged(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
             {
-                this.agv();
+                this.ActualizarVistaPrevia();
             }
-            internal void agy(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
+            internal void SlAngulo_ValueChanged(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
             {
-                this.agv();
+                this.ActualizarVistaPrevia();
             }
             /// <summary>
             /// Sets a 512x512 texture as the bucket-fill pattern and switches to the paint-bucket
             /// tool. Type index 0 is carbon and 1 is brushed aluminium; any other index, including
             /// -1, is hex.
             /// </summary>
-            internal void agz(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnRelleno_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 int idxT = this.cmbTipo.SelectedIndex;
                 int escala = (int)Math.Round(this.slEscala.Value);
                 double ang = Math.Round(this.slAngulo.Value);
-                this.agu.texturaRellenoActiva = VentanaEditorSkins.GenerarTexturaProcedural(idxT, 512, 512, escala, ang, this.agu.colorActivo);
-                this.agu.nombreTexturaRellenoActiva = idxT == 0 ? "Carbono 3K" : ((idxT == 1) ? "Aluminio Cepillado" : "Trama Hexagonal");
-                this.agu.SeleccionarHerramienta(HerramientaEditor.BotePintura);
-                this.agu.TxtEstado.Text = $"🪣 {this.agu.L("Relleno con textura activo", "Texture fill active", "Remplissage texture actif", "Riempimento texture attivo", "Textur-Füllung aktiv")}: {this.agu.nombreTexturaRellenoActiva} — {this.agu.L("Haz clic en cualquier pieza del coche (elige un color para volver a relleno sólido)", "Click any car panel (pick a color to return to solid fill)", "Cliquez sur une pièce (choisissez une couleur pour revenir)", "Clicca su una parte dell'auto (scegli un colore per tornare)", "Klicke auf ein Autoteil (Farbe wählen für Vollton)")}";
+                this.ventana.texturaRellenoActiva = VentanaEditorSkins.GenerarTexturaProcedural(idxT, 512, 512, escala, ang, this.ventana.colorActivo);
+                this.ventana.nombreTexturaRellenoActiva = idxT == 0 ? "Carbono 3K" : ((idxT == 1) ? "Aluminio Cepillado" : "Trama Hexagonal");
+                this.ventana.SeleccionarHerramienta(HerramientaEditor.BotePintura);
+                this.ventana.TxtEstado.Text = $"🪣 {this.ventana.L("Relleno con textura activo", "Texture fill active", "Remplissage texture actif", "Riempimento texture attivo", "Textur-Füllung aktiv")}: {this.ventana.nombreTexturaRellenoActiva} — {this.ventana.L("Haz clic en cualquier pieza del coche (elige un color para volver a relleno sólido)", "Click any car panel (pick a color to return to solid fill)", "Cliquez sur une pièce (choisissez une couleur pour revenir)", "Clicca su una parte dell'auto (scegli un colore per tornare)", "Klicke auf ein Autoteil (Farbe wählen für Vollton)")}";
                 this.dlg.Close();
             }
             /// <summary>
@@ -467,29 +467,29 @@ namespace DashboardSimRacing
             /// stretches it over LIENZO_SIZE at 0,0. Otherwise it renders 768 px at 700x700 and
             /// passes null coordinates, leaving placement to InsertarNuevaCapaVinilo.
             /// </summary>
-            internal void aha(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnNuevaCapa_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 int idxT = this.cmbTipo.SelectedIndex;
                 int escala = (int)Math.Round(this.slEscala.Value);
                 double ang = Math.Round(this.slAngulo.Value);
                 bool completo = this.chkLienzoCompleto.IsChecked == true;
                 int sz = (completo ? 1024 : 768);
-                var texFill = VentanaEditorSkins.GenerarTexturaProcedural(idxT, sz, sz, escala, ang, this.agu.colorActivo);
+                var texFill = VentanaEditorSkins.GenerarTexturaProcedural(idxT, sz, sz, escala, ang, this.ventana.colorActivo);
                 string nom = (idxT == 0 ? "Carbono 3K" : ((idxT == 1) ? "Aluminio Cepillado" : "Trama Hexagonal"));
                 if (completo)
                 {
-                    this.agu.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, 0d, 0d, (double)LIENZO_SIZE, (double)LIENZO_SIZE);
+                    this.ventana.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, 0d, 0d, (double)LIENZO_SIZE, (double)LIENZO_SIZE);
                 }
                 else
                 {
-                    this.agu.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, null, null, 700d, 700d);
+                    this.ventana.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, null, null, 700d, 700d);
                 }
                 // Sets the finish on whichever layer is selected after insertion, using the same
                 // type mapping as the texture name.
-                if (this.agu.capaSeleccionada != null)
+                if (this.ventana.capaSeleccionada != null)
                 {
-                    this.agu.capaSeleccionada.Acabado = ((idxT == 0) ? AcabadoCapaPBR.Fibra : ((idxT == 1) ? AcabadoCapaPBR.Cromo : AcabadoCapaPBR.Neopreno));
-                    this.agu.SeleccionarCapa(this.agu.capaSeleccionada);
+                    this.ventana.capaSeleccionada.Acabado = ((idxT == 0) ? AcabadoCapaPBR.Fibra : ((idxT == 1) ? AcabadoCapaPBR.Cromo : AcabadoCapaPBR.Neopreno));
+                    this.ventana.SeleccionarCapa(this.ventana.capaSeleccionada);
                 }
                 this.dlg.Close();
             }
@@ -497,22 +497,22 @@ namespace DashboardSimRacing
             /// Retextures the selected layer's shape, which requires capaSeleccionada to be
             /// non-null.
             /// </summary>
-            internal void ahb(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnAplicarCapa_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 int idxT = this.cmbTipo.SelectedIndex;
                 int escala = (int)Math.Round(this.slEscala.Value);
                 double ang = Math.Round(this.slAngulo.Value);
-                this.agu.GuardarEstadoUndo();
+                this.ventana.GuardarEstadoUndo();
                 // The texture is rendered at the layer's own pixel size, so the texture and the
                 // silhouette it is applied to have matching dimensions.
-                var texFill = VentanaEditorSkins.GenerarTexturaProcedural(idxT, this.agu.capaSeleccionada.Imagen.PixelWidth, this.agu.capaSeleccionada.Imagen.PixelHeight, escala, ang, this.agu.colorActivo);
-                this.agu.capaSeleccionada.Imagen = VentanaEditorSkins.AplicarTexturaSobreSiluetaCapa(this.agu.capaSeleccionada.Imagen, texFill);
-                this.agu.capaSeleccionada.Acabado = ((idxT == 0) ? AcabadoCapaPBR.Fibra : ((idxT == 1) ? AcabadoCapaPBR.Cromo : AcabadoCapaPBR.Neopreno));
+                var texFill = VentanaEditorSkins.GenerarTexturaProcedural(idxT, this.ventana.capaSeleccionada.Imagen.PixelWidth, this.ventana.capaSeleccionada.Imagen.PixelHeight, escala, ang, this.ventana.colorActivo);
+                this.ventana.capaSeleccionada.Imagen = VentanaEditorSkins.AplicarTexturaSobreSiluetaCapa(this.ventana.capaSeleccionada.Imagen, texFill);
+                this.ventana.capaSeleccionada.Acabado = ((idxT == 0) ? AcabadoCapaPBR.Fibra : ((idxT == 1) ? AcabadoCapaPBR.Cromo : AcabadoCapaPBR.Neopreno));
                 // Refreshes the layer visual, re-selects the layer and requests the 3D update, in
                 // that order, after the image and finish have changed.
-                this.agu.ActualizarVisualCapa(this.agu.capaSeleccionada);
-                this.agu.SeleccionarCapa(this.agu.capaSeleccionada);
-                this.agu.SolicitarActualizacion3DEnVivo();
+                this.ventana.ActualizarVisualCapa(this.ventana.capaSeleccionada);
+                this.ventana.SeleccionarCapa(this.ventana.capaSeleccionada);
+                this.ventana.SolicitarActualizacion3DEnVivo();
                 this.dlg.Close();
             }
         }
@@ -521,79 +521,79 @@ namespace DashboardSimRacing
         /// Holds the text-sticker dialog state. Each handler re-renders the text with the current
         /// colour and outline, and the last render stays in ultimoRender.
         /// </summary>
-        private sealed class ft
+        private sealed class ContextoTextoVinilo
         {
             public System.Windows.Media.Imaging.BitmapSource ultimoRender;
             public System.Windows.Controls.TextBox txtInput;
             public System.Windows.Controls.ComboBox cmbFuente;
-            public VentanaEditorSkins ahd;
+            public VentanaEditorSkins ventana;
             public System.Windows.Media.Color colorBorde;
             public System.Windows.Controls.Slider sliderBorde;
             public System.Windows.Controls.CheckBox chkNegrita;
             public System.Windows.Controls.CheckBox chkCursiva;
             public System.Windows.Controls.Image imgPrev;
             public System.Windows.Window dlg;
-            internal void ahe()
+            internal void ActualizarVistaPrevia()
             {
                 // With no font selected, Impact is used. The fill colour is read from colorActivo
                 // at the time of each render.
-                this.ultimoRender = EditorSkinsBiblioteca.GenerarTextoVinilo(this.txtInput.Text, this.cmbFuente.SelectedItem?.ToString() ?? "Impact", this.ahd.colorActivo, this.colorBorde, this.sliderBorde.Value, this.chkNegrita.IsChecked == true, this.chkCursiva.IsChecked == true);
+                this.ultimoRender = EditorSkinsBiblioteca.GenerarTextoVinilo(this.txtInput.Text, this.cmbFuente.SelectedItem?.ToString() ?? "Impact", this.ventana.colorActivo, this.colorBorde, this.sliderBorde.Value, this.chkNegrita.IsChecked == true, this.chkCursiva.IsChecked == true);
                 this.imgPrev.Source = this.ultimoRender;
             }
-            internal void ahf(object s, System.Windows.Controls.TextChangedEventArgs ev)
+            internal void TxtInput_TextChanged(object s, System.Windows.Controls.TextChangedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahg(object s, System.Windows.Controls.SelectionChangedEventArgs ev)
+            internal void CmbFuente_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahh(object s, System.Windows.RoutedEventArgs ev)
+            internal void ChkNegrita_Checked(object s, System.Windows.RoutedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahi(object s, System.Windows.RoutedEventArgs ev)
+            internal void ChkNegrita_Unchecked(object s, System.Windows.RoutedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahj(object s, System.Windows.RoutedEventArgs ev)
+            internal void ChkCursiva_Checked(object s, System.Windows.RoutedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahk(object s, System.Windows.RoutedEventArgs ev)
+            internal void ChkCursiva_Unchecked(object s, System.Windows.RoutedEventArgs ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
-            internal void ahl(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
+            internal void SliderBorde_ValueChanged(object s, System.Windows.RoutedPropertyChangedEventArgs<double> ev)
             {
-                this.ahe();
+                this.ActualizarVistaPrevia();
             }
             /// <summary>
             /// Confirms the dialog with a true result; the rendered sticker remains in
             /// ultimoRender.
             /// </summary>
-            internal void ahm(object s, System.Windows.RoutedEventArgs ev)
+            internal void BtnAceptar_Click(object s, System.Windows.RoutedEventArgs ev)
             {
                 this.dlg.DialogResult = true;
                 this.dlg.Close();
             }
         }
 
-        private sealed partial class fu
+        private sealed partial class ContextoPegatinaPiloto
         {
             public System.Windows.Controls.ComboBox cmbBandera;
             public System.Windows.Controls.ComboBox cmbSangre;
             public System.Windows.Media.Imaging.BitmapSource ultimoRender;
             public System.Windows.Controls.TextBox txtPiloto;
             public System.Windows.Controls.ComboBox cmbEstilo;
-            public VentanaEditorSkins ahn;
+            public VentanaEditorSkins ventana;
             public System.Windows.Controls.Image imgPrev;
             public System.Windows.Window dlg;
             /// <summary>
             /// Rebuilds the driver-name sticker preview from the name, flag, style and active
             /// colour.
             /// </summary>
-            internal void aho()
+            internal void ActualizarVistaPrevia()
             {
                 // Takes the first two characters of the flag item's text, or "ES" with nothing
                 // selected. Any item text shorter than two characters makes Substring throw.
@@ -601,7 +601,7 @@ namespace DashboardSimRacing
                 // Index 8 of cmbSangre yields an empty string; any other choice passes the item's
                 // text, or empty when nothing is selected.
                 string s = ((this.cmbSangre.SelectedIndex == 8) ? "" : (this.cmbSangre.SelectedItem?.ToString() ?? ""));
-                this.ultimoRender = VentanaEditorSkins.GenerarPegatinaPiloto(this.txtPiloto.Text, r, s, this.cmbEstilo.SelectedIndex, this.ahn.colorActivo);
+                this.ultimoRender = VentanaEditorSkins.GenerarPegatinaPiloto(this.txtPiloto.Text, r, s, this.cmbEstilo.SelectedIndex, this.ventana.colorActivo);
                 this.imgPrev.Source = this.ultimoRender;
             }
         }

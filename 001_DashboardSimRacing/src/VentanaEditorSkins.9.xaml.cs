@@ -429,11 +429,11 @@ namespace DashboardSimRacing {
                 generador.actualizandoComboAdn = false;
                 generador.RecargarComboAdn(null);
                 generador.cmbAdn.SelectionChanged += new SelectionChangedEventHandler(generador.CmbAdn_SelectionChanged);
-                btnGuardarAdn.Click += new RoutedEventHandler(generador.agk);
-                btnBorrarAdn.Click += new RoutedEventHandler(generador.agl);
+                btnGuardarAdn.Click += new RoutedEventHandler(generador.BtnGuardarAdn_Click);
+                btnBorrarAdn.Click += new RoutedEventHandler(generador.BtnBorrarAdn_Click);
                 // All handlers are attached only after every control they use has been assigned on
                 // generador.
-                generador.btnCrear.Click += new RoutedEventHandler(generador.agm);
+                generador.btnCrear.Click += new RoutedEventHandler(generador.BtnCrear_Click);
                 scrollDlg.Content = stackDlg;
                 contenedorDlg.Children.Add(scrollDlg);
                 dlgW.Content = contenedorDlg;

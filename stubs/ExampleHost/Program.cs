@@ -44,7 +44,7 @@ class Program
         return texto;
     }
 
-    // Offsets and types as SimTimer_Tick in MainWindow.6.xaml.cs reads them.
+    // Offsets and types as SimTimer_Tick in MainWindow.ModoCarrera.cs reads them.
     static void Tick(ValreNia.FENSAVEX_Main plugin, PluginManager manager, GameData data, MemoryMappedViewAccessor accessor, int tick)
     {
         plugin.DataUpdate(manager, ref data);

@@ -1,5 +1,5 @@
 // Stand-in for the SimHub host's plugin assemblies (SimHub.Plugins, GameReaderCommon): only the
-// members that 002_ValreNia's plugin uses. The host program itself is not rebuilt here.
+// members that ValreNia's plugin uses. The host program itself is not rebuilt here.
 using System;
 using System.Collections.Generic;
 

@@ -209,7 +209,7 @@ namespace DashboardSimRacing
                             // in plain-base mode.
                             var m = cacheLocal ?? EditorSkinsKN5.AnalizarZonasCoche3D(piezaLocal, LIENZO_SIZE);
 
-                            System.Windows.Media.Imaging.BitmapSource lData = soloLiso ? (System.Windows.Media.Imaging.BitmapSource)null :
+                            System.Windows.Media.Imaging.BitmapSource lData = soloLiso ? null :
                                 EditorSkinsKN5.GenerarLibreaPintada3D(piezaLocal, LIENZO_SIZE, cB, c2, c3, estiloElegido, variante);
 
                             System.Windows.Media.Imaging.BitmapSource dData = horas > 0 ?
@@ -230,8 +230,8 @@ namespace DashboardSimRacing
                         {
                             Nombre = $"🎨 {nombreDiseno}",
                             Imagen = libreaData,
-                            Width = 2048d,
-                            Height = 2048d,
+                            Width = LIENZO_SIZE,
+                            Height = LIENZO_SIZE,
                             X = 0,
                             Y = 0
                         };
@@ -273,8 +273,8 @@ namespace DashboardSimRacing
                         {
                             Nombre = $"🏁 {this.ventana.L("Desgaste", "Wear", "Usure", "Usura", "Abnutzung")} {horas}h",
                             Imagen = desgasteData,
-                            Width = 2048d,
-                            Height = 2048d,
+                            Width = LIENZO_SIZE,
+                            Height = LIENZO_SIZE,
                             X = 0d,
                             Y = 0d
                         };
@@ -337,7 +337,7 @@ namespace DashboardSimRacing
             /// </summary>
             internal void Boton_Click(object s, System.Windows.RoutedEventArgs ev)
             {
-                System.Nullable<System.Windows.Media.Color> elegido = this.generador.ventana.AbrirPaletaColoresGrande(this.texto, this.getCol());
+                System.Windows.Media.Color? elegido = this.generador.ventana.AbrirPaletaColoresGrande(this.texto, this.getCol());
                 if (elegido.HasValue)
                 {
                     this.setCol(elegido.Value);
@@ -397,7 +397,7 @@ namespace DashboardSimRacing
             {
                 var m = this.cacheLocal ?? EditorSkinsKN5.AnalizarZonasCoche3D(this.piezaLocal, LIENZO_SIZE);
 
-                System.Windows.Media.Imaging.BitmapSource lData = this.soloLiso ? (System.Windows.Media.Imaging.BitmapSource)null :
+                System.Windows.Media.Imaging.BitmapSource lData = this.soloLiso ? null :
                     EditorSkinsKN5.GenerarLibreaPintada3D(this.piezaLocal, LIENZO_SIZE, this.cB, this.c2, this.c3, this.estilo3D, this.variante);
 
                 System.Windows.Media.Imaging.BitmapSource dData = this.horasDesgaste > 0 ?
@@ -478,7 +478,7 @@ namespace DashboardSimRacing
                 string nom = (idxT == 0 ? "Carbono 3K" : ((idxT == 1) ? "Aluminio Cepillado" : "Trama Hexagonal"));
                 if (completo)
                 {
-                    this.ventana.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, 0d, 0d, (double)LIENZO_SIZE, (double)LIENZO_SIZE);
+                    this.ventana.InsertarNuevaCapaVinilo(texFill, "▦ " + nom, 0d, 0d, LIENZO_SIZE, LIENZO_SIZE);
                 }
                 else
                 {

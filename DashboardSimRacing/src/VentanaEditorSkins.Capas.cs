@@ -429,17 +429,11 @@ namespace DashboardSimRacing
                 BorderThickness = new Thickness(0),
                 Cursor = System.Windows.Input.Cursors.Hand
             };
-            // Each option reads the selected layer when it is clicked, replaces its image,
-            // refreshes the layer and 3D view, and closes the modal dialog by setting
-            // DialogResult.
-            btnBorde.Click += (_, _) => {
-                GuardarEstadoUndo();
-                BitmapSource surbrillant = GenerarLogoConContorno(capaSeleccionada.Imagen, colorContraste);
-                capaSeleccionada.Imagen = surbrillant;
-                ActualizarVisualCapa(capaSeleccionada);
-                SolicitarActualizacion3DEnVivo();
-                dlg.DialogResult = true;
-            };
+            // The three options share the contrast context: each reads the selected layer when it is
+            // clicked, saves undo, replaces the image, refreshes the layer and 3D view and closes the
+            // dialog.
+            var contexto = new ContextoContrasteLogo { ventana = this, dlg = dlg, colorContraste = colorContraste, esLogoOscuro = esLogoOscuro };
+            btnBorde.Click += contexto.BtnContorno_Click;
             sp.Children.Add(btnBorde);
 
             Button btnPastilla = new Button
@@ -454,17 +448,7 @@ namespace DashboardSimRacing
                 FontWeight = FontWeights.SemiBold,
                 Cursor = System.Windows.Input.Cursors.Hand
             };
-            btnPastilla.Click += (_, _) => {
-                GuardarEstadoUndo();
-                // Uses the same colour rule as `colorContraste` above: a white badge for dark
-                // logos, a navy one for light logos.
-                Color colorBase = esLogoOscuro ? Colors.White : Color.FromRgb(15, 23, 42);
-                BitmapSource conPastilla = GenerarLogoConPastilla(capaSeleccionada.Imagen, colorBase, esLogoOscuro);
-                capaSeleccionada.Imagen = conPastilla;
-                ActualizarVisualCapa(capaSeleccionada);
-                SolicitarActualizacion3DEnVivo();
-                dlg.DialogResult = true;
-            };
+            btnPastilla.Click += contexto.BtnPastilla_Click;
             sp.Children.Add(btnPastilla);
 
             Button btnInvertir = new Button
@@ -480,17 +464,7 @@ namespace DashboardSimRacing
                 FontWeight = FontWeights.SemiBold,
                 Cursor = System.Windows.Input.Cursors.Hand
             };
-            btnInvertir.Click += (_, _) => {
-                GuardarEstadoUndo();
-                // Same colour rule again: dark logos become white and light logos become navy, as
-                // a flat silhouette.
-                Color target = esLogoOscuro ? Colors.White : Color.FromRgb(15, 23, 42);
-                BitmapSource convertido = ProcesadorVinilos.TenirSilueta(capaSeleccionada.Imagen, target);
-                capaSeleccionada.Imagen = convertido;
-                ActualizarVisualCapa(capaSeleccionada);
-                SolicitarActualizacion3DEnVivo();
-                dlg.DialogResult = true;
-            };
+            btnInvertir.Click += contexto.BtnSilueta_Click;
             sp.Children.Add(btnInvertir);
 
             dlg.Content = sp;

@@ -111,6 +111,7 @@ private void BotonAbrirProyecto_Click(object s, RoutedEventArgs e)
             using (StringReader sr = new StringReader(x))
             {
                 var p = (ProyectoFENSAVEX)xs.Deserialize(sr);
+                foreach (var ed in p.Elementos) ComprobarXamlProyecto(ed.Xaml);
                 
                 // Limpiamos siempre el lienzo antes de cargar lo nuevo
                 MenuLimpiarLienzo_Click(null, null);
@@ -140,6 +141,29 @@ private void BotonAbrirProyecto_Click(object s, RoutedEventArgs e)
     catch (Exception) 
     { 
         MessageBox.Show(idiomaActual == "en" ? "Corrupted or invalid file." : "El archivo está corrupto o no es de FENSAVEX Studio Pro.", "Error de Seguridad", MessageBoxButton.OK, MessageBoxImage.Error); 
+    }
+}
+
+// A project file may come from anyone, so before anything is loaded its widgets may hold only the
+// WPF elements, shapes, brushes, images, effects, transforms and grid definitions the editor saves;
+// any other type, and the factory and argument directives that call methods, make it invalid.
+private static readonly string[] EspaciosXamlProyecto = { "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Shapes", "System.Windows.Media", "System.Windows.Media.Imaging", "System.Windows.Media.Effects" };
+
+private static void ComprobarXamlProyecto(string xaml)
+{
+    using (var r = new System.Xaml.XamlXmlReader(new StringReader(xaml), System.Windows.Markup.XamlReader.GetWpfSchemaContext()))
+    {
+        while (r.Read())
+        {
+            if (r.NodeType == System.Xaml.XamlNodeType.StartMember && (r.Member == System.Xaml.XamlLanguage.FactoryMethod || r.Member == System.Xaml.XamlLanguage.Arguments))
+                throw new InvalidDataException(r.Member.Name);
+            if (r.NodeType != System.Xaml.XamlNodeType.StartObject) continue;
+            Type t = r.Type.UnderlyingType ?? typeof(object);
+            bool permitido = t == typeof(string) || t.IsPrimitive || t == typeof(System.Windows.Markup.NullExtension)
+                || (Array.IndexOf(EspaciosXamlProyecto, t.Namespace) >= 0 && t != typeof(Frame) && t != typeof(WebBrowser)
+                    && (typeof(System.Windows.Media.Visual).IsAssignableFrom(t) || typeof(Freezable).IsAssignableFrom(t) || typeof(DefinitionBase).IsAssignableFrom(t)));
+            if (!permitido) throw new InvalidDataException(t.FullName);
+        }
     }
 }
 

@@ -155,9 +155,11 @@ namespace DashboardSimRacing
 
                 if (opcionPantalla == 2) 
                 {
-                    // In WiFi mode the server is given the canvas, and the window is moved to
-                    // -10000, -10000 instead of being shown on a monitor.
+                    // In WiFi mode the server is given the canvas, the user is shown the address
+                    // with its key to open on the tablet, and the window is moved to -10000, -10000
+                    // instead of being shown on a monitor.
                     servidorWiFi.Iniciar(LienzoDashboard);
+                    MessageBox.Show((idiomaActual == "en" ? "Open on the tablet: " : "Abre en la tablet: ") + "http://" + servidorWiFi.IpLocal + ":8080/?k=" + servidorWiFi.Clave, "FENSAVEX Studio Pro");
                     this.Left = -10000; this.Top = -10000; 
                 }
                 else

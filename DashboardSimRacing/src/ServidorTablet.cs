@@ -15,6 +15,9 @@ namespace DashboardSimRacing
         private UIElement panelAEmitir;
 
         public string IpLocal { get; private set; }
+        // Random key for this run: every request must carry it as ?k=, so only a device given the
+        // address with the key can watch the screen or send touches.
+        public string Clave { get; } = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8));
 
         public ServidorTablet()
         {
@@ -64,6 +67,7 @@ namespace DashboardSimRacing
 
             try
             {
+                if (request.QueryString["k"] != Clave) { respuesta.StatusCode = 403; respuesta.Close(); return; }
                 if (request.Url.AbsolutePath == "/video")
                 {
                     respuesta.ContentType = "multipart/x-mixed-replace; boundary=--frame";
@@ -152,7 +156,7 @@ namespace DashboardSimRacing
                         </style>
                     </head>
                     <body>
-                        <img src='/video' id='visor' />
+                        <img src='/video?k=CLAVE' id='visor' />
                         <script>
                             function abrirPantallaCompleta() {
                                 var el = document.documentElement;
@@ -184,12 +188,12 @@ namespace DashboardSimRacing
                                 var relX = clickX / visualW;
                                 var relY = clickY / visualH;
 
-                                fetch('/clic?x=' + relX.toFixed(4) + '&y=' + relY.toFixed(4));
+                                fetch('/clic?k=CLAVE&x=' + relX.toFixed(4) + '&y=' + relY.toFixed(4));
                             });
                         </script>
                     </body>
                     </html>";
-                    byte[] buffer = Encoding.UTF8.GetBytes(html);
+                    byte[] buffer = Encoding.UTF8.GetBytes(html.Replace("CLAVE", Clave));
                     respuesta.ContentLength64 = buffer.Length;
                     respuesta.ContentType = "text/html; charset=utf-8";
                     await respuesta.OutputStream.WriteAsync(buffer, 0, buffer.Length);

@@ -72,10 +72,10 @@ namespace DashboardSimRacing
             // Seconds since midnight, formatted as hours and minutes. For example, 45000 gives
             // "12:30". Zero or below shows a placeholder.
             if (t == "V4" || t.Contains("TIMEOFDAY")) return sTimeOfDay > 0 ? TimeSpan.FromSeconds(sTimeOfDay).ToString(@"hh\:mm") : "--:--";
-            // Shows position over the field size, with "24" used when sTotalLaps is zero or
-            // negative. For example, sPos 3 and sTotalLaps 0 give "3/24". Math.Round defaults to
+            // Shows position over the field size, with "24" used when sCoches is zero or
+            // negative. For example, sPos 3 and sCoches 0 give "3/24". Math.Round defaults to
             // rounding halves to even, so 2.5 shows as 2.
-            if (t == "POS" || t == "V6" || t.Contains("POSITION")) return Math.Round(sPos) + "/" + (sTotalLaps > 0 ? Math.Round(sTotalLaps).ToString() : "24");
+            if (t == "POS" || t == "V6" || t.Contains("POSITION")) return Math.Round(sPos) + "/" + (sCoches > 0 ? sCoches.ToString() : "24");
             // Tags containing "CURRENTLAP" together with "TIME" are kept out, so they never show a
             // lap count instead of a time.
             if (t == "LAP" || t == "LAPV" || t == "V7" || (t.Contains("CURRENTLAP") && !t.Contains("TIME"))) return Math.Round(sLap).ToString();

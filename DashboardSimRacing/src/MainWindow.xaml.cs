@@ -80,7 +80,7 @@ namespace DashboardSimRacing
         private double sBBias, sAbsLvl, sTcLvl, sTc2Lvl, sEngBrk, sEngMap, sMguk;
         private double sPsiFL, sPsiFR, sPsiRL, sPsiRR, sTireFL, sTireFR, sTireRL, sTireRR, sBrakeFL, sBrakeFR, sBrakeRL, sBrakeRR, sWearFL, sWearFR, sWearRL, sWearRR;
         private double sTimeLeft, sTimeOfDay, sPos, sLap, sTotalLaps, sAirT, sTrackT, sWaterT, sOilT;
-        private int sPit, sAbsAct, sTcAct, sHL, sHB, sIndL, sIndR, sHaz, sWip, sIgn, sFY, sFB, sFG, sFW, sFBlk, sSpotL, sSpotR;
+        private int sPit, sAbsAct, sTcAct, sHL, sHB, sIndL, sIndR, sHaz, sWip, sIgn, sFY, sFB, sFG, sFW, sFBlk, sSpotL, sSpotR, sCoches;
         private int sRadarC1, sRadarC2, sRadarC3, sRadarC4;
         private double sRadX1, sRadY1, sRadX2, sRadY2, sRadX3, sRadY3, sRadX4, sRadY4, sTempFL, sTempFR, sTempRL, sTempRR;
         private double sMiX, sMiY; // 🟢 EL GPS DE COORDENADAS

@@ -51,7 +51,7 @@ namespace ValreNia
 
         /// <summary>
         /// Each tick writes 8-byte doubles at 0 to 40, a 4-byte gear int at 48, 8-byte doubles from
-        /// 52 to 436, then 4-byte ints from 444 to 508. The last write ends at byte 512, leaving
+        /// 52 to 436, then 4-byte ints from 444 to 512. The last write ends at byte 516, leaving
         /// the rest of the block untouched. These offsets are the contract with the reader, so
         /// inserting a field shifts every later one.
         /// </summary>
@@ -156,6 +156,7 @@ namespace ValreNia
                 accessor.Write(500, GetPropInt(pluginManager, "DataCorePlugin.GameData.NewData.Flag_Black"));
                 accessor.Write(504, GetPropInt(pluginManager, "DataCorePlugin.GameData.NewData.SpotterCarLeft"));
                 accessor.Write(508, GetPropInt(pluginManager, "DataCorePlugin.GameData.NewData.SpotterCarRight"));
+                accessor.Write(512, GetPropInt(pluginManager, "DataCorePlugin.GameData.NewData.OpponentsCount"));
             }
         }
 

@@ -49,7 +49,7 @@ class Program
     {
         plugin.DataUpdate(manager, ref data);
         Console.WriteLine("tick " + tick);
-        for (int o = 0; o < 512; )
+        for (int o = 0; o < 516; )
         {
             // The gear at 48 and every slot from 444 on are 4-byte ints; the rest are doubles.
             bool entero = o == 48 || o >= 444;

@@ -33,11 +33,13 @@ public class PluginTests : IDisposable
         manager.SetPropertyValue("DataCorePlugin.GameData.NewData.Fuel", 41.5);
         manager.SetPropertyValue("DataCorePlugin.GameData.NewData.OilTemperature", 104.0);
         manager.SetPropertyValue("DataCorePlugin.GameData.NewData.SpotterCarRight", 1);
+        manager.SetPropertyValue("DataCorePlugin.GameData.NewData.OpponentsCount", 18);
         Tick(true);
         Assert.Equal(7250.0, lector.ReadDouble(0));
         Assert.Equal(41.5, lector.ReadDouble(52));
         Assert.Equal(104.0, lector.ReadDouble(436));
         Assert.Equal(1, lector.ReadInt32(508));
+        Assert.Equal(18, lector.ReadInt32(512));
     }
 
     [Theory]
